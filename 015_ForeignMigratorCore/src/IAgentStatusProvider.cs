@@ -1,0 +1,8 @@
+namespace ForeignMigratorCore
+{
+    public interface IAgentStatusProvider
+    {
+        AgentStatus GetStatus();
+        string GetInfoXml();
+    }
+}

@@ -1,0 +1,8 @@
+namespace ForeignMigratorCore
+{
+    public interface IMigratorStatusProducer: IStatusProducer
+    {
+        bool CheckConnection();
+        MigratorManagerState GetState();
+    }
+}

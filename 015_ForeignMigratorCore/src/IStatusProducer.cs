@@ -1,0 +1,7 @@
+namespace ForeignMigratorCore
+{
+    public interface IStatusProducer
+    {
+        string GetStatusXml();
+    }
+}

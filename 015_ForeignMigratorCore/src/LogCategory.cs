@@ -1,0 +1,35 @@
+using System;
+
+namespace ForeignMigratorCore
+{
+    /// <summary>
+    /// Category of logging.
+    /// </summary>
+    public enum LogCategory
+    {
+        /// <summary>
+        /// Trace information.
+        /// </summary>
+        Trace = 0,
+        /// <summary>
+        /// Admin logging.
+        /// </summary>
+        Admin = 1
+    }
+    namespace Logger
+    {
+
+        /// <summary>
+        /// Log level.
+        /// </summary>
+        [Flags]
+        public enum LogLevel : byte
+        {
+            Debug = 1,
+            Info = 2,
+            Warning = 4,
+            Error = 8,
+            Admin = 0x10,
+        }
+    }
+}

@@ -1,0 +1,12 @@
+using System;
+
+namespace ForeignMigratorCore
+{
+    [Serializable]
+    public enum MailMigratorAccountLoadType
+    {
+        LoadFromLocal = 0,
+        LoadFromRemote,
+        LoadFromZalnotor
+    }
+}
