@@ -30,6 +30,9 @@ namespace ForeignMigratorCore
             Warning = 4,
             Error = 8,
             Admin = 0x10,
+            // The levels of the older FileLog and AdminFileLog.
+            File = Info,
+            AdmFile = Admin,
         }
     }
 }

@@ -1,0 +1,26 @@
+using System;
+using ForeignMigratorCore;
+using ForeignMigratorCore.Logger;
+using Xunit;
+
+namespace Tests.Core
+{
+    [Collection("Logger")]
+    public class LoggerTests
+    {
+        [Fact]
+        public void EntriesReachEachWriterThatTakesTheirLevel()
+        {
+            Logger.AddLogWriter(new TraceMemoryLogWriter("t-trace"));
+            Logger.AddLogWriter(new AdminMemoryLogWriter("t-admin"));
+            Logger.Debug("debug line", "details");
+            Logger.Admin("admin line");
+            LogData[] trace = ((MemoryLogWriter)Logger.GetLogWriter("t-trace")).ExtractAll();
+            LogData[] admin = ((MemoryLogWriter)Logger.GetLogWriter("t-admin")).ExtractAll();
+            Assert.Contains(trace, d => d.Message == "debug line" && d.DetailMessage == "details");
+            Assert.DoesNotContain(trace, d => d.Message == "admin line");
+            Assert.Contains(admin, d => d.Message == "admin line");
+            Assert.DoesNotContain(admin, d => d.Message == "debug line");
+        }
+    }
+}
