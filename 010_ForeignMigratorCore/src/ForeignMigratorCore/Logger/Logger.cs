@@ -9,7 +9,7 @@ using System.Collections;
 
 namespace ForeignMigratorCore.Logger
 {
-    public sealed class Logger
+    public class Logger
     {
         private static readonly ArrayList m_writers = new ArrayList();
         private static readonly ArrayList m_errors = new ArrayList();
