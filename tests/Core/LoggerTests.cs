@@ -22,5 +22,28 @@ namespace Tests.Core
             Assert.Contains(admin, d => d.Message == "admin line");
             Assert.DoesNotContain(admin, d => d.Message == "debug line");
         }
+
+        [Fact]
+        public void RegisteredErrorsGoToOnErrorAndAnUncanceledOneIsThrown()
+        {
+            Logger.CloseSession(false);
+            Exception seen = null;
+            ErrorEventHandler cancel = (s, a) => { seen = a.Error; a.Canceled = true; };
+            Logger.OnError += cancel;
+            try
+            {
+                Logger.RegisterError(new MigratorException("first"));
+                Logger.ProcessRegisteredErrors();
+                Assert.Equal("first", seen.Message);
+            }
+            finally { Logger.OnError -= cancel; }
+
+            Logger.RegisterError(new MigratorException("second"));
+            Assert.Equal("second", Assert.Throws<MigratorException>(() => Logger.ProcessRegisteredErrors()).Message);
+
+            Logger.Warning("a warning", "details");
+            Logger.CloseSession(false);
+            Logger.ProcessRegisteredWarnings();
+        }
     }
 }
