@@ -194,7 +194,7 @@ namespace ForeignMigratorCoreCommon.RemotingTransport
 
 			responseHeaders = new TransportHeaders();
 
-			responseHeaders["sc_TransactionType"] = ((int)SecureTransaction.StoringSharedKey).ToString();
+			responseHeaders["sc_TransactionType"] = ((int)SecureTransaction.SendingSharedKey).ToString();
 			responseHeaders["sc_SharedKey"] = Convert.ToBase64String(encSymKey);
 			responseHeaders["sc_SharedIV"] = Convert.ToBase64String(encSymIV);
 

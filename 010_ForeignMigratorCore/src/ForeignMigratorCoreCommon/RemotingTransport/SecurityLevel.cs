@@ -1,0 +1,7 @@
+namespace ForeignMigratorCoreCommon.RemotingTransport
+{
+	internal enum SecurityLevel
+	{
+		RequestSecure
+	}
+}
