@@ -1,5 +1,4 @@
 using System;
-using System.Collections;
 using System.IO;
 using System.Runtime.Remoting.Channels;
 using System.Runtime.Remoting.Messaging;
@@ -32,23 +31,17 @@ namespace ForeignMigratorCoreCommon.RemotingTransport
 		public void ProcessMessage(IMessage msg, ITransportHeaders requestHeaders, Stream requestStream,
 			out ITransportHeaders responseHeaders, out Stream responseStream)
 		{
-			byte[] request = ReadAll(requestStream);
 			SymmetricAlgorithm symAlg = GetSharedKey(msg);
 
-			SecureTransaction answer = SendEncrypted(msg, requestHeaders, request, symAlg, out responseHeaders, out responseStream);
+			SetSessionHeaders(requestHeaders, SecureTransaction.SendingEncryptedMessage);
+			Stream encrypted = CryptoHelper.GetEncryptedStream(requestStream, symAlg);
+			m_nextSink.ProcessMessage(msg, requestHeaders, encrypted, out responseHeaders, out responseStream);
+
+			SecureTransaction answer = GetTransaction(responseHeaders);
 			if (answer != SecureTransaction.SendingEncryptedMessage)
 				throw new SecureRemotingException("Invalid answer from server: " + answer + ".");
 
 			responseStream = CryptoHelper.GetDecryptedStream(responseStream, symAlg);
-		}
-
-		private SecureTransaction SendEncrypted(IMessage msg, ITransportHeaders requestHeaders, byte[] request,
-			SymmetricAlgorithm symAlg, out ITransportHeaders responseHeaders, out Stream responseStream)
-		{
-			SetSessionHeaders(requestHeaders, SecureTransaction.SendingEncryptedMessage);
-			Stream encrypted = CryptoHelper.GetEncryptedStream(new MemoryStream(request), symAlg);
-			m_nextSink.ProcessMessage(msg, requestHeaders, encrypted, out responseHeaders, out responseStream);
-			return GetTransaction(responseHeaders);
 		}
 
 		private SymmetricAlgorithm GetSharedKey(IMessage msg)
@@ -95,14 +88,6 @@ namespace ForeignMigratorCoreCommon.RemotingTransport
 		{
 			string value = headers == null ? null : (string)headers[CommonHeaders.Transaction];
 			return String.IsNullOrEmpty(value) ? SecureTransaction.Uninitialized : (SecureTransaction)(byte)Convert.ToInt32(value);
-		}
-
-		private static byte[] ReadAll(Stream stream)
-		{
-			MemoryStream buffer = new MemoryStream();
-			if (stream != null)
-				stream.CopyTo(buffer);
-			return buffer.ToArray();
 		}
 
 		public void AsyncProcessRequest(IClientChannelSinkStack sinkStack, IMessage msg, ITransportHeaders headers, Stream stream)
