@@ -468,7 +468,7 @@ namespace PsaMailBackupRestoreCommon
 			report(ProgressTypes.TaskEnd, name, null);
 		}
 		
-		public static void ReportError(string name, string Details)
+		public static void ReportError(string name, string Details = null)
 		{
 			report(ProgressTypes.Error, name, Details);
 		}
@@ -478,7 +478,7 @@ namespace PsaMailBackupRestoreCommon
 			report(ProgressTypes.LogError, name, Details);
 		}
 
-		public static void ReportWarninig(string name, string Details)
+		public static void ReportWarninig(string name, string Details = null)
 		{
 			report(ProgressTypes.Warning, name, Details);
 		}

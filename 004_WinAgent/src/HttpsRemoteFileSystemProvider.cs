@@ -70,6 +70,13 @@ namespace WinAgent
             }
         }
 
+        [ComImport]
+        [Guid("9036B027-A780-11D0-9B3D-0080C710EF95")]
+        [CoClass(typeof(MimeMapClass))]
+        public interface MimeMap : IISMimeType
+        {
+        }
+
         [Guid("9036B028-A780-11D0-9B3D-0080C710EF95")]
         [TypeLibType(TypeLibTypeFlags.FCanCreate)]
         [ClassInterface(ClassInterfaceType.None)]

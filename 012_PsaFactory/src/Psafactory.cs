@@ -9,6 +9,7 @@
 using System;
 using psabackupcommon.Logger;
 using psabackupcommon;
+using ForeignMigratorCore;
 using System.Security.Cryptography;
 
 namespace PsaFactory

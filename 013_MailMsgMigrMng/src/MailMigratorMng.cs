@@ -207,7 +207,7 @@ namespace MailMsgMigrMng {
         /// Mapping is not complited. CMailMigratorMng.SetMailAccounts method should call with result of this method before backing up
         /// </summary>
         public void AddMailAccountInfoFromZalnotorDump(string DumpFile) {
-            this.m_accountMng.AddFromZalnotorDump(DumpFile);
+            this.m_accountMng.AddFromPleskDump(DumpFile);
         }
         /// <summary>
         /// Сохраняет текущий список известных аккаунтов как команду бэкапа в файл<br></br>
@@ -1136,7 +1136,7 @@ namespace MailMsgMigrMng {
         /// 1000 with integer division: "30000" becomes "30" and "1500" becomes "1". A TimeOut that
         /// is not an integer makes int.Parse throw, which the caller ignores.
         /// </summary>
-        private bool restoreUsingImap(CMailAccount MailAccount, ForeignMigratorCore.CMailMessage message) {
+        private bool restoreUsingImap(CMailAccount MailAccount, CMailMessage message) {
             if (this.m_imapProvider == null) {
                 MailSrvProvider tmpProvider = MailSrvProvider.GetProvider("IMAP4", false);
                 if (tmpProvider != null) {

@@ -64,7 +64,7 @@ namespace ForeignMigratorCore
             return null;
         }
 
-        public static string[] GetAsseblyFiles(string directory, string filenamePattern)
+        public static string[] GetAssemblyFiles(string directory, string filenamePattern)
         {
             if (directory == null)
             {
@@ -85,7 +85,7 @@ namespace ForeignMigratorCore
             return FileUtils.GetFiles(directory, filenamePattern);
         }
 
-        public static string[] GetAsseblyFilesByVersion(string directory, string filenamePattern, Version version)
+        public static string[] GetAssemblyFilesByVersion(string directory, string filenamePattern, Version version)
         {
             if (directory == null)
             {
