@@ -80,10 +80,17 @@ namespace Merakmailsrvprovider
 			| MailSrvProviderFlags.CHECK_ACCOUNT)
 		{
 			// Type.GetTypeFromProgID returns null rather than throwing for an unregistered ProgID,
-			// so construction succeeds even when the server is absent.
+			// so construction succeeds even when the server is absent. Mono has no COM and throws
+			// NotImplementedException instead; the types then stay null as for a missing ProgID.
+			try
+			{
 			apiClass				= Type.GetTypeFromProgID ("QuasazoCOM.APIObject"); 
 			accountClass			= Type.GetTypeFromProgID ("QuasazoCOM.AccountObject"); 
 			domainClass				= Type.GetTypeFromProgID ("QuasazoCOM.DomainObject"); 
+			}
+			catch ( NotImplementedException )
+			{
+			}
 		}
 
 		/// <summary>
@@ -928,7 +935,7 @@ namespace Merakmailsrvprovider
 		{
 			// Bits map as 0x02 Answered, 0x04 Flagged, 0x08 Deleted and 0x10 Seen, and other bits
 			// are ignored; for example 18 (0x12) gives Seen and Answered.
-			CIMAP4MailMessageFlags result = CIMAP4MailMessageFlags.none;
+			CIMAP4MailMessageFlags result = CIMAP4MailMessageFlags.None;
 
 			if ( (value & 0x02) != 0 )
 				result |= CIMAP4MailMessageFlags.Answered;

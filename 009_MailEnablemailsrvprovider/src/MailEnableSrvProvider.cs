@@ -79,7 +79,10 @@ namespace MailEnablemailsrvprovider
 			MailSrvProviderFlags.SFUserList)
 		{
 			// Passing false makes GetTypeFromProgID return null instead of throwing when the
-			// ProgID is missing, and Installed then checks for that.
+			// ProgID is missing, and Installed then checks for that. Mono has no COM and throws
+			// NotImplementedException here; the types then stay null as for a missing ProgID.
+			try
+			{
 			mailboxClass = Type.GetTypeFromProgID("MEAOPO.MailBox", false);
 			postofficeClass = Type.GetTypeFromProgID("MEAOPO.Postoffice", false);
 			loginClass = Type.GetTypeFromProgID("MEAOAU.Login", false);
@@ -88,6 +91,10 @@ namespace MailEnablemailsrvprovider
 			groupMemberClass = Type.GetTypeFromProgID("MEAOPO.GroupMember", false);
 			listClass = Type.GetTypeFromProgID("MEAOLS.List", false);
 			listMemberClass = Type.GetTypeFromProgID("MEAOLS.ListMember", false);
+			}
+			catch (NotImplementedException)
+			{
+			}
 		}
 
 		public override bool Installed
@@ -908,7 +915,7 @@ namespace MailEnablemailsrvprovider
 				string s = "ERR_ACOUNT_HAS_ERROR";
 				// Raised only after all folders are read, so one bad message does not stop the
 				// rest from being exported.
-				throw new MailSrvProviderException(Translator.Format(s, MailAccount));
+				throw new MailSrvProviderException(MailMsgMigrMng.Translator.Format(s, MailAccount));
 			}
 		}
 

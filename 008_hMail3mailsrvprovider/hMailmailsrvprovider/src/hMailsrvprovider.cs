@@ -24,17 +24,17 @@ namespace hMailmailsrvprovider
 		public hMailsrvprovider(MailSrvProviderFlags flags)
 			: base(flags)
 		{
-			Type appClass = Type.GetTypeFromProgID(getClassName(), false);
-			if (appClass != null)
+			// Mono has no COM: GetTypeFromProgID throws NotImplementedException there, and mailApp
+			// stays null as for a missing ProgID.
+			try
 			{
-				try
-				{
+				Type appClass = Type.GetTypeFromProgID(getClassName(), false);
+				if (appClass != null)
 					mailApp = Activator.CreateInstance(appClass);
-				}
-				catch (Exception e)
-				{
-					MailLogger.Debug("hMailsrvprovider: cannot create " + getClassName(), e.Message);
-				}
+			}
+			catch (Exception e)
+			{
+				MailLogger.Debug("hMailsrvprovider: cannot create " + getClassName(), e.Message);
 			}
 		}
 
