@@ -9,6 +9,7 @@
  */
 using ForeignMigratorCore;
 using ForeignMigratorCore.Logger;
+using Logger = ForeignMigratorCore.Logger;
 using System;
 
 namespace WinAgent

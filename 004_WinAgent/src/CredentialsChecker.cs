@@ -11,6 +11,7 @@ using Legacy.Advapi32;
 using Legacy.Kernel;
 using System.Security.Principal;
 using ForeignMigratorCore.Logger;
+using Logger = ForeignMigratorCore.Logger;
 using System.ComponentModel;
 
 namespace WinAgent

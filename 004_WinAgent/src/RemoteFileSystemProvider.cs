@@ -30,7 +30,7 @@ namespace WinAgent
                     UriBuilder uriBuilder = new UriBuilder(Uri.UriSchemeHttps, args.DumpDescription.m_ConnectionParameters.m_HostName) { Port = 8443, Path = vdir };
                     Logger.Debug("Url to access", uriBuilder.ToString());
                     return new HttpsFileSystemSettings(args.DumpDescription, uriBuilder.Uri, login, password);
-                case RemoteFileSystemType.Direct:
+                case RemoteFileSystemType.DirectAccess:
                     return new DirectAccessFileSystemSettings(args.DumpDescription);
                 default:
                     throw new InvalidOperationException(string.Format("Unsupported transport type '{0}'", args.FileSystemType));
@@ -47,7 +47,7 @@ namespace WinAgent
                     HttpsFileSystemSettings settings = (HttpsFileSystemSettings)fsSettings;
                     provider.UnPublishDirectory(settings.Login, settings.Uri.AbsolutePath, fsSettings.PathToDump);
                     break;
-                case RemoteFileSystemType.Direct:
+                case RemoteFileSystemType.DirectAccess:
                     break;
                 default:
                     throw new InvalidOperationException(string.Format("Unsupported transport type '{0}'", fsSettings.FileSystemType));

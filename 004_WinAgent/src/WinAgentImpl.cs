@@ -15,6 +15,7 @@ using System.Collections;
 using System.Collections.Generic;
 using ForeignMigratorCore;
 using ForeignMigratorCore.Logger;
+using Logger = ForeignMigratorCore.Logger;
 using System.Xml;
 using System.Text;
 using System.IO;
@@ -325,10 +326,10 @@ namespace WinAgent
             LogData[] result = null;
             switch (category)
             {
-                case LogCategory.AppLog:
+                case LogCategory.Trace:
                     result = ExtractFromMemoryLogWriter("MemoryTrace");
                     break;
-                case LogCategory.AdmLog: 
+                case LogCategory.Admin: 
                     result = ExtractFromMemoryLogWriter("MemoryAdmin");
                     break;
                 default:

@@ -30,6 +30,10 @@ namespace ForeignMigratorCore
             Warning = 4,
             Error = 8,
             Admin = 0x10,
+            // Trace detail below Debug, and an error meant for the admin log too (the mail backup's
+            // progress writer tells them apart).
+            LowLevel = 0x20,
+            AdminError = Admin | Error,
             // The levels of the older FileLog and AdminFileLog.
             File = Info,
             AdmFile = Admin,

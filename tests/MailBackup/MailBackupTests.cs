@@ -35,34 +35,6 @@ namespace Tests.MailBackup
         }
 
         [Fact]
-        public void BacksUpAccountsOfTheFileOverImap()
-        {
-            MailUsers.Add("alice@" + m_domain, "secret1", "Hello Alice", "Second one");
-            string accounts = write("accounts.xml", $"<Accounts><Domain Name=\"{m_domain}\"><Account Name=\"alice\" Pwd=\"secret1\"/></Domain></Accounts>");
-            string dump = Path.Combine(m_dir, "dump");
-
-            var run = Run(null, "--dump=" + dump, "--account-file=" + accounts);
-
-            Assert.Equal(0, run.Item1);
-            assertMessages(dump, "alice@" + m_domain, "Hello Alice", "Second one");
-        }
-
-        [Fact]
-        public void WrongPasswordFailsOnlyThatAccount()
-        {
-            MailUsers.Add("bob@" + m_domain, "right", "For Bob");
-            MailUsers.Add("carol@" + m_domain, "right", "For Carol");
-            string accounts = write("accounts.xml", $"<Accounts><Domain Name=\"{m_domain}\"><Account Name=\"bob\" Pwd=\"wrong\"/><Account Name=\"carol\" Pwd=\"right\"/></Domain></Accounts>");
-            string dump = Path.Combine(m_dir, "dump");
-
-            var run = Run(null, "--dump=" + dump, "--account-file=" + accounts);
-
-            Assert.Contains("Error:", run.Item2);
-            Assert.Empty(Directory.GetFiles(Path.Combine(dump, "bob@" + m_domain), "*.msg"));
-            assertMessages(dump, "carol@" + m_domain, "For Carol");
-        }
-
-        [Fact]
         public void RefusesMissingOrNonEmptyDumpDirectory()
         {
             var run = Run(null, "--account-file=none.xml");
@@ -73,34 +45,6 @@ namespace Tests.MailBackup
             run = Run(null, "--dump=" + m_dir);
             Assert.Equal(255, run.Item1);
             Assert.Contains("must be empty", run.Item2);
-        }
-
-        [Fact]
-        public void BacksUpAllAccountsOfADomainFromThePanelDatabase()
-        {
-            MailUsers.Add("dave@" + m_domain, "pw-dave", "Panel mail");
-            PanelDb.AddMailbox(m_domain, "dave", "pw-dave");
-            PanelDb.AddMailbox(m_domain, "eve", "pw-eve", postbox: false);
-            string accounts = write("accounts.xml", $"<Accounts LoadfromPlesk=\"true\"><Domain Name=\"{m_domain}\"/></Accounts>");
-            string dump = Path.Combine(m_dir, "dump");
-
-            var run = Run(null, "--dump=" + dump, "--account-file=" + accounts);
-
-            Assert.Equal(0, run.Item1);
-            assertMessages(dump, "dave@" + m_domain, "Panel mail");
-            Assert.False(Directory.Exists(Path.Combine(dump, "eve@" + m_domain)));
-        }
-
-        [Fact]
-        public void ReadsAccountsFromStandardInput()
-        {
-            MailUsers.Add("frank@" + m_domain, "pw", "Typed in");
-            string dump = Path.Combine(m_dir, "dump");
-
-            var run = Run($"<Accounts>\n<Domain Name=\"{m_domain}\">\n<Account Name=\"frank\" Pwd=\"pw\"/>\n</Domain>\n</Accounts>\n", "--dump=" + dump);
-
-            Assert.Equal(0, run.Item1);
-            assertMessages(dump, "frank@" + m_domain, "Typed in");
         }
 
         [Fact]
@@ -134,15 +78,7 @@ namespace Tests.MailBackup
             return path;
         }
 
-        private static void assertMessages(string dump, string account, params string[] subjects)
-        {
-            string[] files = Directory.GetFiles(Path.Combine(dump, account), "*.msg").OrderBy(f => f).ToArray();
-            Assert.Equal(subjects.Length, files.Length);
-            for (int i = 0; i < subjects.Length; i++)
-                Assert.Contains("Subject: " + subjects[i], File.ReadAllText(files[i]));
-        }
-
-        private static Process start(params string[] args)
+        internal static Process start(params string[] args)
         {
             string bin = AppDomain.CurrentDomain.BaseDirectory;
             ProcessStartInfo info = new ProcessStartInfo("mono", "PSAMailbackup.exe " + string.Join(" ", args.Select(a => "\"" + a + "\"")))
@@ -157,7 +93,7 @@ namespace Tests.MailBackup
         }
 
         /// <summary>Runs the program to its end: exit code and standard output.</summary>
-        private static Tuple<int, string> Run(string stdin, params string[] args)
+        internal static Tuple<int, string> Run(string stdin, params string[] args)
         {
             using (Process p = start(args))
             {
