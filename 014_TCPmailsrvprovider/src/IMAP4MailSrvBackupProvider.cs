@@ -12,6 +12,7 @@ using System.IO;
 using System.Text;
 using MailMsgMigrMng;
 using ForeignMigratorCore;
+using Translator = MailMsgMigrMng.Translator;
 using System.Collections.Generic;
 namespace TCPmailsrvprovider
 {

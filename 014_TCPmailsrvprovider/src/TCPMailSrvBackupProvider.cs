@@ -7,7 +7,7 @@
  */
 using System;
 using ForeignMigratorCore;
-using ForeignMigratorCore.SendMail;
+using Translator = MailMsgMigrMng.Translator;
 using MailMsgMigrMng;
 
 namespace TCPmailsrvprovider
