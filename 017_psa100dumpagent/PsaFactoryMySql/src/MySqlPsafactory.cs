@@ -6,10 +6,10 @@
  * MYSQL_PASSWORD, PRODUCT_VERSION, and any other name that getConfig is asked for.
  */
 using System;
-using System.Collections.Generic;
 using Microsoft.Win32;
 using MySqlConnector;
 using PsaFactory;
+using psaobsolete;
 
 namespace PsaFactoryMySql
 {
@@ -97,10 +97,7 @@ namespace PsaFactoryMySql
 
         public override string ComponentVersionInfo(string compName)
         {
-            using (IPSARecordset rs = db.query("SELECT version FROM Components WHERE name = '" + db.escapeValue(compName) + "'"))
-            {
-                return rs.next() ? rs.getItem(0) : null;
-            }
+            return ((MySqlPsaDatabase)db).queryValue("SELECT version FROM Components WHERE name = @value", compName);
         }
 
         public override string dumpUserCronSettings(string userName)
@@ -175,18 +172,25 @@ namespace PsaFactoryMySql
             if (OnQuery != null)
                 OnQuery(sql);
             using (MySqlCommand cmd = new MySqlCommand(sql, connection))
-            using (MySqlDataReader reader = cmd.ExecuteReader())
             {
-                return new MySqlPsaRecordset(reader);
+                return new PSAMySQLRecordSet(cmd);
+            }
+        }
+
+        /// <summary>The first column of the first row of a query that takes one value as @value; null when there is no row.</summary>
+        internal string queryValue(string sql, string value)
+        {
+            using (MySqlCommand cmd = new MySqlCommand(sql, connection))
+            {
+                cmd.Parameters.AddWithValue("@value", value);
+                object res = cmd.ExecuteScalar();
+                return res == null || res is DBNull ? null : Convert.ToString(res, System.Globalization.CultureInfo.InvariantCulture);
             }
         }
 
         public string getParam(string paramName)
         {
-            using (IPSARecordset rs = query("SELECT val FROM misc WHERE param = '" + escapeValue(paramName) + "'"))
-            {
-                return rs.next() ? rs.getItem(0) : null;
-            }
+            return queryValue("SELECT val FROM misc WHERE param = @value", paramName);
         }
 
         public string providerName
@@ -219,91 +223,6 @@ namespace PsaFactoryMySql
             if (m_conn != null)
                 m_conn.Dispose();
             m_conn = null;
-        }
-    }
-
-    /// <summary>
-    /// The rows of one query, read at once so that Count is known and the connection is free
-    /// for the next query while the caller walks them.
-    /// </summary>
-    public class MySqlPsaRecordset : IPSARecordset
-    {
-        private readonly string[] m_columns;
-        private readonly List<string[]> m_rows = new List<string[]>();
-        private int m_pos = -1;
-
-        internal MySqlPsaRecordset(MySqlDataReader reader)
-        {
-            m_columns = new string[reader.FieldCount];
-            for (int i = 0; i < m_columns.Length; i++)
-                m_columns[i] = reader.GetName(i);
-            while (reader.Read())
-            {
-                string[] row = new string[m_columns.Length];
-                for (int i = 0; i < row.Length; i++)
-                    row[i] = reader.IsDBNull(i) ? null : Convert.ToString(reader.GetValue(i), System.Globalization.CultureInfo.InvariantCulture);
-                m_rows.Add(row);
-            }
-        }
-
-        public void close()
-        {
-            m_rows.Clear();
-        }
-
-        public bool next()
-        {
-            return ++m_pos < m_rows.Count;
-        }
-
-        public int Count
-        {
-            get { return m_rows.Count; }
-        }
-
-        public int columnCount
-        {
-            get { return m_columns.Length; }
-        }
-
-        public string getColumnName(int index)
-        {
-            return m_columns[index];
-        }
-
-        public string getItemByName(string Name)
-        {
-            for (int i = 0; i < m_columns.Length; i++)
-            {
-                if (string.Equals(m_columns[i], Name, StringComparison.OrdinalIgnoreCase))
-                    return getItem(i);
-            }
-            throw new IndexOutOfRangeException("No column " + Name);
-        }
-
-        public bool isNull(int index)
-        {
-            return m_rows[m_pos][index] == null;
-        }
-
-        public bool isEmpty(int index)
-        {
-            return string.IsNullOrEmpty(m_rows[m_pos][index]);
-        }
-
-        public string getItem(int Index)
-        {
-            return m_rows[m_pos][Index];
-        }
-
-        public string this[int Index]
-        {
-            get { return getItem(Index); }
-        }
-
-        public void Dispose()
-        {
-            close();
         }
     }
 }
