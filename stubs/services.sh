@@ -3,8 +3,16 @@
 # MySQL database, loaded from stubs/psa.sql) and Dovecot (the IMAP4 mail server) on loopback.
 set -e
 cd "$(dirname "$0")"
-if ! mysqladmin ping --silent 2>/dev/null; then
+if ! mysqladmin ping --silent > /dev/null 2>&1; then
     service mariadb start > /dev/null
-    for i in $(seq 1 30); do mysqladmin ping --silent 2>/dev/null && break; sleep 1; done
+    for i in $(seq 1 30); do mysqladmin ping --silent > /dev/null 2>&1 && break; sleep 1; done
 fi
 mysql < psa.sql
+if ! (exec 3<>/dev/tcp/127.0.0.1/143) 2>/dev/null; then
+    mkdir -p /tmp/mailstub/mail
+    touch /tmp/mailstub/users
+    chmod 1777 /tmp/mailstub/mail
+    chmod 666 /tmp/mailstub/users
+    dovecot -c "$PWD/dovecot.conf"
+    for i in $(seq 1 30); do (exec 3<>/dev/tcp/127.0.0.1/143) 2>/dev/null && break; sleep 1; done
+fi

@@ -2,15 +2,18 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Runtime.Serialization.Formatters.Binary;
+using System.Text;
 using System.Threading;
-using Microsoft.Win32;
-using MySqlConnector;
+using ICSharpCode.SharpZipLib.Zip.Compression.Streams;
+using MailMsgMigrMng;
 using Xunit;
 
 namespace Tests.MailBackup
 {
     // The jobs of PSAMailbackup.exe, run as a user runs it (mono bin/PSAMailbackup.exe ...), against
-    // the local Dovecot (IMAP4 on loopback) and MariaDB started by stubs/services.sh.
+    // the local Dovecot (IMAP4 on loopback) and MariaDB started by stubs/services.sh. Messages land in
+    // <dump>/MailMigrator/<user@domain>/Msg1.msg, ...
     public class MailBackupTests : IDisposable
     {
         private readonly string m_dir = Path.Combine(Path.GetTempPath(), "mailbackup-" + Guid.NewGuid().ToString("N"));
@@ -71,11 +74,79 @@ namespace Tests.MailBackup
             }
         }
 
+        [Fact]
+        public void BacksUpAccountsOfTheFileOverImap()
+        {
+            MailUsers.Add("alice@" + m_domain, "secret1", "Hello Alice", "Second one");
+            string accounts = write("accounts.xml", $"<Accounts><Domain Name=\"{m_domain}\"><Account Name=\"alice\" Pwd=\"secret1\"/></Domain></Accounts>");
+            string dump = Path.Combine(m_dir, "dump");
+
+            var run = Run(null, "--dump=" + dump, "--account-file=" + accounts);
+
+            Assert.Equal(0, run.Item1);
+            assertMessages(dump, "alice@" + m_domain, "Hello Alice", "Second one");
+        }
+
+        [Fact]
+        public void WrongPasswordFailsOnlyThatAccount()
+        {
+            MailUsers.Add("bob@" + m_domain, "right", "For Bob");
+            MailUsers.Add("carol@" + m_domain, "right", "For Carol");
+            string accounts = write("accounts.xml", $"<Accounts><Domain Name=\"{m_domain}\"><Account Name=\"bob\" Pwd=\"wrong\"/><Account Name=\"carol\" Pwd=\"right\"/></Domain></Accounts>");
+            string dump = Path.Combine(m_dir, "dump");
+
+            var run = Run(null, "--dump=" + dump, "--account-file=" + accounts);
+
+            Assert.Contains("Error:", run.Item2);
+            Assert.Empty(Directory.GetFiles(Path.Combine(dump, "MailMigrator", "bob@" + m_domain), "*.msg"));
+            assertMessages(dump, "carol@" + m_domain, "For Carol");
+        }
+
+        [Fact]
+        public void BacksUpAllAccountsOfADomainFromThePanelDatabase()
+        {
+            MailUsers.Add("dave@" + m_domain, "pw-dave", "Panel mail");
+            PanelDb.AddMailbox(m_domain, "dave", "pw-dave");
+            PanelDb.AddMailbox(m_domain, "eve", "pw-eve", postbox: false);
+            string accounts = write("accounts.xml", $"<Accounts LoadfromPlesk=\"true\"><Domain Name=\"{m_domain}\"/></Accounts>");
+            string dump = Path.Combine(m_dir, "dump");
+
+            var run = Run(null, "--dump=" + dump, "--account-file=" + accounts);
+
+            Assert.Equal(0, run.Item1);
+            assertMessages(dump, "dave@" + m_domain, "Panel mail");
+            Assert.False(Directory.Exists(Path.Combine(dump, "MailMigrator", "eve@" + m_domain)));
+        }
+
+        [Fact]
+        public void ReadsAccountsFromStandardInput()
+        {
+            MailUsers.Add("frank@" + m_domain, "pw", "Typed in");
+            string dump = Path.Combine(m_dir, "dump");
+
+            var run = Run($"<Accounts>\n<Domain Name=\"{m_domain}\">\n<Account Name=\"frank\" Pwd=\"pw\"/>\n</Domain>\n</Accounts>\n", "--dump=" + dump);
+
+            Assert.Equal(0, run.Item1);
+            assertMessages(dump, "frank@" + m_domain, "Typed in");
+        }
+
         private string write(string name, string text)
         {
             string path = Path.Combine(m_dir, name);
             File.WriteAllText(path, text);
             return path;
+        }
+
+        private static void assertMessages(string dump, string account, params string[] subjects)
+        {
+            string[] files = Directory.GetFiles(Path.Combine(dump, "MailMigrator", account), "*.msg").OrderBy(f => f).ToArray();
+            Assert.Equal(subjects.Length, files.Length);
+            for (int i = 0; i < subjects.Length; i++)
+                using (InflaterInputStream file = new InflaterInputStream(File.OpenRead(files[i])))
+                {
+                    CMailMessage message = (CMailMessage)new BinaryFormatter().Deserialize(file);
+                    Assert.Contains("Subject: " + subjects[i], Encoding.ASCII.GetString(message.AsRfc822));
+                }
         }
 
         internal static Process start(params string[] args)
