@@ -5,6 +5,7 @@ using System.Diagnostics;
 using PleskBackup;
 using ForeignMigratorCore.Logger;
 using System.Reflection;
+using DraveVio;
 
 namespace PleskMigratorPlatform
 {

@@ -69,6 +69,31 @@ namespace psa9dumpagent
             return res;
         }
 
+        /// <summary>A database (data_bases) with its users (db_users).</summary>
+        protected Database dumpDatabase(string dbId)
+        {
+            Database database = new Database();
+            using (PSASQLRecordSet rs = Db.query("SELECT `id`, `name` FROM `data_bases` WHERE `id` = ?", dbId))
+            {
+                if (!rs.next())
+                    throw new BUException(string.Format("Database with id '{0}' is not found", dbId));
+                database.id = rs["id"];
+                database.name = rs["name"];
+            }
+            List<DbUser> users = new List<DbUser>();
+            using (PSASQLRecordSet rs = Db.query("SELECT `login` FROM `db_users` WHERE `db_id` = ?", dbId))
+            {
+                while (rs.next())
+                {
+                    DbUser user = new DbUser();
+                    user.name = rs[0];
+                    users.Add(user);
+                }
+            }
+            database.dbuser = users.ToArray();
+            return database;
+        }
+
         /// <summary>The limits of a limits collection; a limit that the agent's checker refuses is left out.</summary>
         protected virtual Limit[] getLimits(string limitId, string decompositionRule, string overusePolicy)
         {

@@ -23,6 +23,7 @@ namespace psa9dumpagent
         private LimitChecker m_limitChecker;
         private PermissionChecker m_permissionChecker;
         private readonly List<Domain> m_dumpedDomains = new List<Domain>();
+        private MigrationDump m_root;
 
         public Psa9DumpAgent(DumpEnv dumpEnv, FileNameStructureCreator fsCreator) : base(dumpEnv, fsCreator) { }
 
@@ -134,57 +135,57 @@ namespace psa9dumpagent
         public override string dump()
         {
             DumpParams p = DumpEnv.Params;
-            MigrationDump root = new MigrationDump();
-            root.dumpVersion = getDumpVersion();
-            root.dumpFormat = getDumpFormat();
+            m_root = new MigrationDump();
+            m_root.dumpVersion = getDumpVersion();
+            m_root.dumpFormat = getDumpFormat();
 
             Admin admin = new Admin();
             admin.id = PsaStructure.GetAdminId();
             admin.Name = admin.id == null ? "admin" : PsaStructure.GetAccountNameFromId(admin.id);
-            Server server = new Server();
             if (p.DumpWholeServer)
             {
-                getServerDumpObject(admin, server).dump();
-                root.admin = admin;
-                root.server = server;
+                Server server = new Server();
+                ServerDumpObject serverDump = getServerDumpObject(admin, server);
+                serverDump.dump();
+                m_root.admin = admin;
+                m_root.server = server;
                 foreach (string reseller in PsaStructure.GetResellers())
-                    dumpReseller(root, reseller);
+                    dumpReseller(reseller);
                 foreach (string client in PsaStructure.GetClients(admin.Name))
-                    dumpClient(root, client, null);
+                    dumpClient(client, null);
                 foreach (string domain in PsaStructure.GetDomains(admin.Name))
-                    dumpDomain(root, domain);
-                getServerDumpObject(admin, server).dumpDomainsRequiredSappPackages(m_dumpedDomains);
+                    addDomain(domain);
+                serverDump.dumpDomainsRequiredSappPackages(m_dumpedDomains);
             }
             else
             {
                 foreach (string client in p.SelectedClients)
                 {
-                    string id = PsaStructure.GetAccountIdFromName(client);
-                    if (PsaStructure.GetAccountType(id) == "reseller")
-                        dumpReseller(root, client);
+                    if (PsaStructure.GetAccountType(PsaStructure.GetAccountIdFromName(client)) == "reseller")
+                        dumpReseller(client);
                     else
-                        dumpClient(root, client, null);
+                        dumpClient(client, null);
                 }
                 foreach (string domain in p.SelectedDomains)
-                    dumpDomain(root, domain);
+                    addDomain(domain);
             }
 
             string file = Path.Combine(FsCreator.DumpDirectory, DumpFileName);
             XmlSerializer serializer = new XmlSerializer(typeof(MigrationDump));
             using (StreamWriter writer = new StreamWriter(file))
-                serializer.Serialize(writer, root);
+                serializer.Serialize(writer, m_root);
             return file;
         }
 
-        private void dumpReseller(MigrationDump root, string login)
+        private void dumpReseller(string login)
         {
             try
             {
                 Reseller reseller = new Reseller(login);
                 List<string> clients = new List<string>(PsaStructure.GetClients(login));
                 List<string> domains = new List<string>(PsaStructure.GetDomains(login));
-                getPSAResellerObject(root, reseller, clients, domains).dump();
-                root.resellers.Add(reseller);
+                getPSAResellerObject(m_root, reseller, clients, domains).dump();
+                m_root.resellers.Add(reseller);
             }
             catch (Exception ex)
             {
@@ -193,17 +194,17 @@ namespace psa9dumpagent
         }
 
         /// <summary>Dumps a client with its domains; added to the reseller when one is given, else to the dump.</summary>
-        public Client dumpClient(MigrationDump root, string login, Reseller reseller)
+        public Client dumpClient(string login, Reseller reseller)
         {
             try
             {
                 Client client = new Client(login);
                 List<string> domains = new List<string>(PsaStructure.GetDomains(login));
-                getPSAClientObject((object)reseller ?? root, client, domains).dump();
+                getPSAClientObject((object)reseller ?? m_root, client, domains).dump();
                 if (reseller != null)
                     reseller.clients.Add(client);
                 else
-                    root.clients.Add(client);
+                    m_root.clients.Add(client);
                 return client;
             }
             catch (Exception ex)
@@ -213,15 +214,15 @@ namespace psa9dumpagent
             }
         }
 
-        private void dumpDomain(MigrationDump root, string name)
+        private void addDomain(string name)
         {
-            Domain domain = dumpDomain(root, (object)root, name);
+            Domain domain = dumpDomain(m_root, name);
             if (domain != null)
-                root.domains.Add(domain);
+                m_root.domains.Add(domain);
         }
 
         /// <summary>Dumps one domain (webspace) of the owner; null when it fails (the error is reported).</summary>
-        public Domain dumpDomain(MigrationDump root, object owner, string name)
+        public Domain dumpDomain(object owner, string name)
         {
             try
             {

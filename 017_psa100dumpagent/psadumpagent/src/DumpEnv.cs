@@ -27,6 +27,12 @@ namespace psadumpagent
         public SilentException(string message) : base(message) { }
     }
 
+    /// <summary>An error that only informs: the item it stops is reported, the dump goes on.</summary>
+    public class InformationalException : BUException
+    {
+        public InformationalException(string message) : base(message) { }
+    }
+
     public class ExecResult
     {
         public int ExitCode;

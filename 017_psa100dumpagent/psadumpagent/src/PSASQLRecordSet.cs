@@ -88,6 +88,11 @@ namespace psadumpagent
             return m_rs.getItemByName(name);
         }
 
+        public int getInt32(string name)
+        {
+            return int.Parse(m_rs.getItemByName(name));
+        }
+
         public bool isNull(int index)
         {
             return m_rs.isNull(index);

@@ -19,6 +19,26 @@ namespace psadumpschema
     /// <summary>The base of schema objects; as an element of its own it is an empty marker.</summary>
     public class DumpObject
     {
+        /// <summary>The content files (cids) of the object, added by the dump agents' content builder.</summary>
+        [XmlArray("content"), XmlArrayItem("cid")]
+        public List<Cid> content;
+    }
+
+    /// <summary>A content item of a dumped object: files copied into the dump folder at path, or a
+    /// part (referrer) of another object's content.</summary>
+    public class Cid
+    {
+        [XmlAttribute("type")]
+        public CidType type;
+
+        [XmlAttribute("path")]
+        public string path;
+
+        [XmlAttribute("referrer")]
+        public string referrer;
+
+        [XmlElement("content-file")]
+        public List<string> contentFile = new List<string>();
     }
 
     /// <summary>The root of a dump file.</summary>
@@ -102,6 +122,12 @@ namespace psadumpschema
 
         [XmlAttribute("external-id")]
         public string externalId;
+
+        [XmlElement("limits-and-permissions")]
+        public LimitsAndPermissions limitsAndPermissions;
+
+        [XmlArray("domains"), XmlArrayItem("domain")]
+        public List<Domain> domains = new List<Domain>();
 
         [XmlElement("preferences")]
         public ClientPreferences preferences = new ClientPreferences();

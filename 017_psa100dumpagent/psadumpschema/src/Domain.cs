@@ -193,7 +193,7 @@ namespace psadumpschema
     }
 
     [XmlInclude(typeof(DomainPhosting))]
-    public class Phosting
+    public class Phosting : DumpObject
     {
         [XmlAttribute("www-root")]
         public string wwwRoot;
@@ -256,8 +256,14 @@ namespace psadumpschema
         public Subdomain[] subdomain;
     }
 
-    public class Subdomain
+    public class Subdomain : DumpObject
     {
+        [XmlElement("hosting-type")]
+        public SubdomainHostingTypeEntity hostingType;
+
+        [XmlElement("sysuser")]
+        public SysUser sysuser;
+
         [XmlAttribute("name")]
         public string name;
 

@@ -126,7 +126,7 @@ namespace psadumpschema
         public SAppPackage[] sappPackage;
     }
 
-    public class SAppPackage
+    public class SAppPackage : DumpObject
     {
         [XmlElement("sapp-name")]
         public string sappName;

@@ -5,7 +5,7 @@ using psadumpschema.Types;
 namespace psadumpschema
 {
     /// <summary>An installed site application (APS).</summary>
-    public class SappInstalled
+    public class SappInstalled : DumpObject
     {
         [XmlElement("cache-id")]
         public string cacheId;
