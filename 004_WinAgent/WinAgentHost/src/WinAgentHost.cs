@@ -45,8 +45,7 @@ namespace WinAgentHost
         }
 
         /// <summary>
-        /// Registers the secure channel and publishes the agent and its services; port 0 takes a
-        /// free port.
+        /// Registers the secure channel and publishes the agent and its services.
         /// </summary>
         public static HttpServerChannel Start(WinAgentImpl agent, int port, string bindTo)
         {
