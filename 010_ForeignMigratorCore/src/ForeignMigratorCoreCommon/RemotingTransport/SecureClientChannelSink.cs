@@ -41,7 +41,9 @@ namespace ForeignMigratorCoreCommon.RemotingTransport
 			if (answer != SecureTransaction.SendingEncryptedMessage)
 				throw new SecureRemotingException("Invalid answer from server: " + answer + ".");
 
-			responseStream = CryptoHelper.GetDecryptedStream(responseStream, symAlg);
+			Stream received = responseStream;
+			responseStream = CryptoHelper.GetDecryptedStream(received, symAlg);
+			received.Close();
 		}
 
 		private SymmetricAlgorithm GetSharedKey(IMessage msg)
@@ -66,6 +68,8 @@ namespace ForeignMigratorCoreCommon.RemotingTransport
 					ITransportHeaders responseHeaders;
 					Stream responseStream;
 					m_nextSink.ProcessMessage(msg, headers, new MemoryStream(), out responseHeaders, out responseStream);
+					if (responseStream != null)
+						responseStream.Close();
 					if (GetTransaction(responseHeaders) != SecureTransaction.SendingSharedKey)
 						throw new SecureRemotingException("The server sent no shared key.");
 
