@@ -121,7 +121,7 @@ namespace psa102dumpagent
         {
             Domain.properties.ip = new List<psadumpschema.Ip>();
 
-            ISet<string> domainIps = PsaStructure.GetDomainIps(Domain.name);
+            IList<string> domainIps = PsaStructure.GetDomainIps(Domain.name);
             foreach (string domainIp in domainIps)
             {
                 Domain.properties.ip.Add(dumpDomainIp(domainIp));

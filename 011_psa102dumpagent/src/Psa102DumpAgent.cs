@@ -39,7 +39,7 @@ namespace psa102dumpagent
         /// <summary>
         /// The new site object gets the dumpAgent argument as its agent, not this agent.
         /// </summary>
-        public override psa100dumpagent.SiteDumpObject CreateSiteDumpObject(Psa9DumpAgent dumpAgent, Object owner, Site site, psadumpschema.Domain webspace, SiteAppDumpObject webspaceSiteApps)
+        public override psa100dumpagent.SiteDumpObject CreateSiteDumpObject(Psa9DumpAgent dumpAgent, Object owner, Site site, psadumpschema.Domain webspace, psa100dumpagent.SiteAppDumpObject webspaceSiteApps)
         {
             return new psa102dumpagent.SiteDumpObject(dumpAgent, owner, site, webspace, webspaceSiteApps);
         }

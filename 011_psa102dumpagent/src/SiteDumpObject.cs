@@ -14,7 +14,7 @@ namespace psa102dumpagent
 {
     public class SiteDumpObject : psa101dumpagent.SiteDumpObject
     {
-        public SiteDumpObject(Psa9DumpAgent dumpAgent, object owner, Site site, psadumpschema.Domain webspace, SiteAppDumpObject webspaceSiteApps)
+        public SiteDumpObject(Psa9DumpAgent dumpAgent, object owner, Site site, psadumpschema.Domain webspace, psa100dumpagent.SiteAppDumpObject webspaceSiteApps)
             :base(dumpAgent, owner, site, webspace, webspaceSiteApps){}
 
         /// <summary>

@@ -65,10 +65,10 @@ namespace psa103dumpagent
 			application.license.activationCode = licenseNavigator.SelectSingleNode("activation-code").Value;
 		}
 
-		protected override Database dumpApplicationDatabase(object owner, string ownerGuid, string dbId)
+		protected override Database dumpApplicationDatabase(object owner, string ownerGuid, string dbId, SappInstalled siteApp)
 		{
 			this.DumpEnv.addDebug("Fill db " + dbId);
-			Database database = base.dumpApplicationDatabase(owner, ownerGuid, dbId);
+			Database database = base.dumpApplicationDatabase(owner, ownerGuid, dbId, siteApp);
 			database.apsRegistryId = new ApsRegistryId(m_databasesRegistryIds[dbId]);
 
 			string databaseUser = m_databasesApplicatonUser[dbId];

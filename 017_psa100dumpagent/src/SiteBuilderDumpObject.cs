@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 using System.IO;
+using ForeignMigratorCore;
 using psa9dumpagent;
 using psadumpagent;
 using psabackupcommon;

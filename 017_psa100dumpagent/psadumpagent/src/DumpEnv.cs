@@ -40,6 +40,15 @@ namespace psadumpagent
         public string ErrorString;
     }
 
+    public static class ExecUtils
+    {
+        /// <summary>One argument of a command line: quoted, with its own quotes escaped.</summary>
+        public static string escapeCmdArgument(string argument)
+        {
+            return "\"" + argument.Replace("\"", "\\\"") + "\"";
+        }
+    }
+
     public class DumpParams
     {
         public string DumpDirectory;

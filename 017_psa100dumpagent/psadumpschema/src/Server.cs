@@ -20,6 +20,24 @@ namespace psadumpschema
 
         [XmlElement("application-vault")]
         public ApplicationVault applicationVault;
+
+        [XmlElement("file-sharing")]
+        public FileSharing fileSharing;
+    }
+
+    public class FileSharing
+    {
+        [XmlElement("setting")]
+        public List<FileSharingSetting> setting = new List<FileSharingSetting>();
+    }
+
+    public class FileSharingSetting
+    {
+        [XmlAttribute("name")]
+        public string name;
+
+        [XmlAttribute("value")]
+        public string value;
     }
 
     public class ServerProperties

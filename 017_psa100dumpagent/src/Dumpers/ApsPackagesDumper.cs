@@ -181,7 +181,7 @@ namespace psa100dumpagent.Dumpers
             {
                 try
                 {
-                    dumpApsPackageArchive(getPackageUid(rs), package);
+                    dumpApsPackageArchive(rs, package);
                 }
                 catch (System.Exception ex)
                 {                                  
@@ -192,6 +192,11 @@ namespace psa100dumpagent.Dumpers
             return package;
         }       
         
+        protected virtual void dumpApsPackageArchive(PSASQLRecordSet rs, SAppPackage package)
+        {
+            dumpApsPackageArchive(getPackageUid(rs), package);
+        }
+
         protected virtual void dumpApsPackageArchive(string cacheId, SAppPackage package)
         { 
             m_contentBuilder.AddFileToContent(package, CidType.sappPackageContent, Path.Combine(DumpEnv.GetSiteAppDistrDirectory(cacheId), cacheId + ".app.zip"), m_admin, getApsPackageArchivePrefix(package));

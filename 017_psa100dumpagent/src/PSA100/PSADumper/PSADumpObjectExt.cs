@@ -2,23 +2,24 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
-using PSA;
-using PSA.PSADumper;
-using PSA.PSADumper.Types;
+using psadumpagent;
+using psa9dumpagent;
+using psadumpschema;
+using psadumpschema.Types;
 
-namespace PSA100.PSADumper
+namespace psa100dumpagent
 {
    public class PSADumpObjectExt
    {
       private const string PARAM_PPB_URL = "ppb-url";
       private const string PARAM_REMOTE_ACCESS_HASH = "remote-access-hash";
       private const string PARAM_INTEGRATION_API_VERSION = "integration-api-version";
-      private PSA9.PSADumper.PSADumpObject m_dumpObject;
+      private psa9dumpagent.PSADumpObject m_dumpObject;
 
       private Psa100Structure PsaStructure { get { return (Psa100Structure)m_dumpObject.PsaStructure; } }
       private Psa100DumpAgent DumpAgent { get { return (Psa100DumpAgent) m_dumpObject.DumpAgent; } }
 
-      public PSADumpObjectExt(PSA9.PSADumper.PSADumpObject dumpObject)
+      public PSADumpObjectExt(psa9dumpagent.PSADumpObject dumpObject)
       {
          this.m_dumpObject = dumpObject;
       }
@@ -47,7 +48,7 @@ namespace PSA100.PSADumper
       }
     
 
-      public PSA.PSADumper.Types.PpbConnection getPpbConnection(string clientId)
+      public psadumpschema.Types.PpbConnection getPpbConnection(string clientId)
       {
          if (String.IsNullOrEmpty(clientId))
             throw new ArgumentException("Client Id is null or empty string", "clientId");
@@ -58,7 +59,7 @@ namespace PSA100.PSADumper
             if (String.IsNullOrEmpty(url))
                return null;
 
-            return new PSA.PSADumper.Types.PpbConnection(url);
+            return new psadumpschema.Types.PpbConnection(url);
          }
          catch (Exception ex)
          {

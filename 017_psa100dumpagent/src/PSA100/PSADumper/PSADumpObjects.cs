@@ -3,17 +3,17 @@ using System.IO;
 using System.Linq;
 using System.Collections.Generic;
 
-using PSA;
-using PSA.PSADumper;
-using PSA.PSADumper.Types;
-using Env = PSA.PSADumper.CommonEnv;
+using psadumpagent;
+using psa9dumpagent;
+using psadumpschema;
+using psadumpschema.Types;
 
-namespace PSA100.PSADumper
+namespace psa100dumpagent
 {
-   public class PSAResellerObject : PSA9.PSADumper.PSAResellerObject
+   public class PSAResellerObject : psa9dumpagent.PSAResellerObject
    {
       protected PSADumpObjectExt m_dumpObjectExt;
-      public PSAResellerObject(PSA9.PSADumper.Psa9DumpAgent dumpAgent, object owner, Reseller reseller, String[] clientNames, String[] domainNames)
+      public PSAResellerObject(psa9dumpagent.Psa9DumpAgent dumpAgent, object owner, Reseller reseller, String[] clientNames, String[] domainNames)
          : base(dumpAgent, owner, reseller, clientNames, domainNames)
       {
          m_dumpObjectExt = new PSADumpObjectExt(this);
@@ -82,7 +82,7 @@ namespace PSA100.PSADumper
       }
    }
 
-   public class ServerDumpObject : PSA9.PSADumper.ServerDumpObject
+   public class ServerDumpObject : psa9dumpagent.ServerDumpObject
    {
       internal const string MISC_POWER_USER_PANEL = "power_user_panel";
       internal const string MISC_BUSINESS_MODEL_UPGRADED = "buisiness_model_upgraded";
@@ -95,7 +95,7 @@ namespace PSA100.PSADumper
       protected Dictionary<string, string> m_adminClientParams = new Dictionary<string, string>();
       protected Dictionary<string, string> m_smbSettings = new Dictionary<string, string>();
 
-      public ServerDumpObject(PSA9.PSADumper.Psa9DumpAgent dumpAgent, Admin owner, Server server)
+      public ServerDumpObject(psa9dumpagent.Psa9DumpAgent dumpAgent, Admin owner, Server server)
          : base(dumpAgent, owner, server)
       {
          m_dumpObjectExt = new PSADumpObjectExt(this);
@@ -147,7 +147,7 @@ namespace PSA100.PSADumper
             {
                Server.siteIsolation = new SiteIsolation();
                Server.siteIsolation.config =
-                  PSA9.PSADumper.ServerDumpObject.getFileContentAsBase64String(filename);
+                  psa9dumpagent.ServerDumpObject.getFileContentAsBase64String(filename);
             }
          }
          catch(Exception ex)
