@@ -27,11 +27,13 @@ namespace Tests.Platforms
                 key.SetValue("PRODUCT_VERSION", version);
                 key.SetValue("PRODUCT_EDITION", edition);
             }
-            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\PLESK\PSA Config\Config"))
-            {
-                key.SetValue("MYSQL_LOGIN", "admin");
-                key.SetValue("MYSQL_PASSWORD", "setup");
-            }
+            // psaobsolete reads the login from the PLESK key, the dump agents' Psafactory from the panel's.
+            foreach (string name in new[] { @"SOFTWARE\PLESK\PSA Config\Config", ConfigKey })
+                using (RegistryKey key = Registry.LocalMachine.CreateSubKey(name))
+                {
+                    key.SetValue("MYSQL_LOGIN", "admin");
+                    key.SetValue("MYSQL_PASSWORD", "setup");
+                }
             m_db = new MySqlConnection("Server=localhost;Database=psa;User ID=admin;Password=setup");
             m_db.Open();
         }

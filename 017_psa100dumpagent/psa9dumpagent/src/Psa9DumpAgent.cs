@@ -166,8 +166,10 @@ namespace psa9dumpagent
                     else
                         dumpClient(client, null);
                 }
+                // A selected client's domains are dumped with it.
                 foreach (string domain in p.SelectedDomains)
-                    addDomain(domain);
+                    if (!m_dumpedDomains.Exists(d => d.name == domain))
+                        addDomain(domain);
             }
 
             string file = Path.Combine(FsCreator.DumpDirectory, DumpFileName);

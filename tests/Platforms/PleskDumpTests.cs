@@ -27,8 +27,9 @@ namespace Tests.Platforms
         {
             object ip = m_panel.Insert("insert into ip_addresses (ip_address, type) values ('192.0.2.31', 'shared')");
             m_panel.Insert("insert into Repository (rep_id, component_id) values (@p0, @p0)", ip);
-            object client = m_panel.Insert("insert into clients (pname, login, pool_id) values ('Dump Client', @p0, @p1)", "du" + m_tag, ip);
-            object domain = m_panel.Insert("insert into domains (name, displayName, cl_id) values (@p0, @p0, @p1)", "du" + m_tag + ".test", client);
+            object admin = m_panel.Insert("insert into clients (login, type, pool_id) values (@p0, 'admin', @p1)", "ad" + m_tag, ip);
+            object client = m_panel.Insert("insert into clients (pname, login, pool_id, vendor_id) values ('Dump Client', @p0, @p1, @p2)", "du" + m_tag, ip, admin);
+            object domain = m_panel.Insert("insert into domains (name, displayName, cl_id, vendor_id) values (@p0, @p0, @p1, @p2)", "du" + m_tag + ".test", client, admin);
             m_panel.Insert("insert into hosting (dom_id, ip_address_id) values (@p0, @p1)", domain, ip);
 
             IAgent agent = new Plesk100MigratorPlatformImpl().GetAgent(Guid.NewGuid());
