@@ -38,6 +38,9 @@ namespace Tests.Platforms
             m_db.Open();
         }
 
+        /// <summary>The panel's install folder (PRODUCT_ROOT_D).</summary>
+        public string Root { get { return m_root; } }
+
         /// <summary>Removes the panel's registry key: no panel is installed.</summary>
         public static void RemovePanel()
         {

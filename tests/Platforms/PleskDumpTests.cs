@@ -7,24 +7,29 @@ using Xunit;
 
 namespace Tests.Platforms
 {
-    // A dump of the selected accounts through the panel 10.0 platform's agent (domain IPs of 10.0 come
-    // from the hosting table), written by the panel dump agent into the dump folder.
+    // A dump of the selected accounts through the panel 10.0, 10.2 and 10.3 platforms' agents, written by
+    // the version's dump agent into the dump folder.
     public class PleskDumpTests : IDisposable
     {
-        private readonly PanelSetup m_panel = new PanelSetup("10.0.1");
+        private PanelSetup m_panel;
         private readonly string m_tag = Guid.NewGuid().ToString("N").Substring(0, 8);
         private readonly string m_dir = Path.Combine(Path.GetTempPath(), "panel-dump-" + Guid.NewGuid().ToString("N"));
 
         public void Dispose()
         {
-            m_panel.Dispose();
+            if (m_panel != null)
+                m_panel.Dispose();
             if (Directory.Exists(m_dir))
                 Directory.Delete(m_dir, true);
         }
 
-        [Fact]
-        public void PrepareDumpWritesTheSelectedAccounts()
+        [Theory]
+        [InlineData("10.0.1")]
+        [InlineData("10.2.0")]
+        [InlineData("10.3.1")]
+        public void PrepareDumpWritesTheSelectedAccounts(string version)
         {
+            m_panel = new PanelSetup(version);
             object ip = m_panel.Insert("insert into ip_addresses (ip_address, type) values ('192.0.2.31', 'shared')");
             m_panel.Insert("insert into Repository (rep_id, component_id) values (@p0, @p0)", ip);
             object admin = m_panel.Insert("insert into clients (login, type, pool_id) values (@p0, 'admin', @p1)", "ad" + m_tag, ip);
@@ -32,7 +37,10 @@ namespace Tests.Platforms
             object domain = m_panel.Insert("insert into domains (name, displayName, cl_id, vendor_id) values (@p0, @p0, @p1, @p2)", "du" + m_tag + ".test", client, admin);
             m_panel.Insert("insert into hosting (dom_id, ip_address_id) values (@p0, @p1)", domain, ip);
 
-            IAgent agent = new Plesk100MigratorPlatformImpl().GetAgent(Guid.NewGuid());
+            IMigratorPlatform platform = version.StartsWith("10.0") ? new Plesk100MigratorPlatformImpl() :
+                version.StartsWith("10.2") ? (IMigratorPlatform)new Plesk102MigratorPlatformImpl() : new Plesk103MigratorPlatformImpl();
+            Assert.True(platform.PlatformDetected);
+            IAgent agent = platform.GetAgent(Guid.NewGuid());
             Assert.True(agent.Initialize(null));
             Assert.Contains("192.0.2.31", agent.GetIPAddressesXml(string.Format("<accountslist><account name='du{0}'/></accountslist>", m_tag)));
 
@@ -43,7 +51,7 @@ namespace Tests.Platforms
 
             Assert.Equal(AgentStatus.Dumped, agent.Status);
             Assert.Equal(DraveVio.Msc.psabackupDumpFormatId, result.m_FormatID);
-            Assert.Equal(new Version(10, 0), result.m_FormatVersion);
+            Assert.Equal(new Version(version.Substring(0, 4)), result.m_FormatVersion);
             Assert.Contains(Directory.GetFiles(m_dir, "*.xml", SearchOption.AllDirectories),
                 f => File.ReadAllText(f).Contains("du" + m_tag + ".test"));
         }
