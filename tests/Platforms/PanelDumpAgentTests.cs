@@ -7,7 +7,8 @@ using Xunit;
 namespace Tests.Platforms
 {
     // Whole-server dumps of the panel dump agents (10.0, 10.2, 10.3), started through their dump envs
-    // as the panel agent starts them, over the test's own rows; the dump XML is read back.
+    // as the panel agent starts them, over the test's own rows (a reseller's client with a webspace,
+    // its site, mail, database, users and roles); the dump XML is read back.
     public class PanelDumpAgentTests : IDisposable
     {
         private readonly string m_tag = Guid.NewGuid().ToString("N").Substring(0, 8);
@@ -40,6 +41,14 @@ namespace Tests.Platforms
             m_panel.Insert("insert into db_users (login, db_id) values (@p0, @p1)", "dbu" + m_tag, db);
             m_panel.Insert("insert into DomainServices (dom_id, type, ipCollectionId) values (@p0, 'mail', @p0)", domain);
             m_panel.Insert("insert into IpAddressesCollections (ipCollectionId, ipAddressId) values (@p0, @p1)", domain, ip);
+
+            m_panel.Insert("insert into domains (name, displayName, cl_id, vendor_id, htype, webspace_id) values (@p0, @p0, @p1, @p2, 'vrt_hst', @p3)", "si" + m_tag + ".test", client, reseller, domain);
+            m_panel.Insert("insert into hosting (dom_id, www_root) values (last_insert_id(), 'site')");
+            object role = m_panel.Insert("insert into smb_roles (name, ownerId) values (@p0, @p1)", "ro" + m_tag, client);
+            object user = m_panel.Insert("insert into smb_users (login, contactName, ownerId, roleId) values (@p0, 'Site Editor', @p1, @p2)", "us" + m_tag, client, role);
+            object provider = m_panel.Insert("insert into smb_serviceProviders (classname) values ('Smb_Service_Provider_FileSharing')");
+            object sharing = m_panel.Insert("insert into smb_servicePermissions (serviceProviderId, permissionCode) values (@p0, 'sharing')", provider);
+            m_panel.Insert("insert into smb_servicePermissionAccounts (servicePermissionId, userId, externalId) values (@p0, @p1, @p2)", sharing, user, "fs" + m_tag);
 
             // Limits, permissions and template items that the 10.x checkers refuse beside ones they take.
             m_panel.Insert("replace into misc (param, val) values ('buisiness_model_upgraded', 'true')");
@@ -75,6 +84,12 @@ namespace Tests.Platforms
             Assert.NotNull(domain.SelectSingleNode("mailsystem/mailuser[@name='info']"));
             Assert.Equal("dbu" + m_tag, domain.SelectSingleNode(string.Format("databases[@name='db{0}']/dbuser/@name", m_tag)).Value);
             Assert.Equal("fu" + m_tag, domain.SelectSingleNode("phosting/preferences/sysuser/@name").Value);
+            Assert.Equal("site", domain.SelectSingleNode(string.Format("phosting/sites/site[@name='si{0}.test']/phosting/@www-root", m_tag)).Value);
+            XmlElement user = (XmlElement)client.SelectSingleNode(string.Format("users/user[@name='us{0}']", m_tag));
+            Assert.Equal("ro" + m_tag, user.SelectSingleNode("limits-and-permissions/role-ref").InnerText);
+            Assert.NotNull(client.SelectSingleNode(string.Format("roles/role[@name='ro{0}']", m_tag)));
+            // 10.3 adds the user's file sharing account.
+            Assert.Equal(version.StartsWith("10.3") ? "fs" + m_tag : "", user.GetAttribute("file-sharing-id"));
             // From 10.2 on the mail service has its own IP list.
             Assert.Equal(version.StartsWith("10.0") ? 0 : 1, domain.SelectNodes("mailsystem/properties/ip[ip-address='192.0.2.51']").Count);
 
