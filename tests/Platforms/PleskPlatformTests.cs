@@ -6,8 +6,8 @@ using Xunit;
 
 namespace Tests.Platforms
 {
-    // The panel 9.x-10.3 platforms (007) as MigratorPlatformsManager finds them in the built output,
-    // and their detection of the installed panel version and edition.
+    // The panel 9.x-10.3 platforms (007) as MigratorPlatformsManager and the agent host find them in the
+    // built output, and their detection of the installed panel version and edition.
     public class PleskPlatformTests
     {
         [Fact]
@@ -20,7 +20,9 @@ namespace Tests.Platforms
             using (new PanelSetup("10.3.1"))
             {
                 Assert.True(platform.PlatformDetected);
-                Assert.Equal(id, platform.GetAgent(Guid.NewGuid()).PlatformID);
+                WinAgent.WinAgentImpl host = new WinAgent.WinAgentImpl();
+                Assert.Contains("agent=\"" + id + "\"", host.GetHostInfo());
+                Assert.Equal(id, host.SelectAgent(id).PlatformID);
                 Assert.False(new SmbMigratorPlatformImpl().PlatformDetected);
             }
             using (new PanelSetup("10.3.1", "smb"))
