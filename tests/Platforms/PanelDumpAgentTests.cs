@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Tests.Platforms
 {
-    // Whole-server dumps of the panel dump agents (10.0, 10.2, 10.3), started through their dump envs
+    // Whole-server dumps of the panel dump agents (10.0-10.3), started through their dump envs
     // as the panel agent starts them, over the test's own rows (a reseller's client with a webspace,
     // its site, mail, database, users and roles); the dump XML is read back.
     public class PanelDumpAgentTests : IDisposable
@@ -69,12 +69,13 @@ namespace Tests.Platforms
 
         [Theory]
         [InlineData("10.0.1")]
+        [InlineData("10.1.0")]
         [InlineData("10.2.0")]
         [InlineData("10.3.1")]
         public void WholeServerIsDumped(string version)
         {
             XmlDocument doc = dumpServer(version, p =>
-                version.StartsWith("10.0") ? new psa100dump.PsaDumpEnv(p) :
+                version.StartsWith("10.0") ? new psa100dump.PsaDumpEnv(p) : version.StartsWith("10.1") ? new psa101dump.PsaDumpEnv(p) :
                 version.StartsWith("10.2") ? (DumpEnv)new psa102dump.PsaDumpEnv(p) : new psa103dumpagent.PsaDumpEnv(p));
 
             XmlElement root = doc.DocumentElement;
@@ -91,7 +92,7 @@ namespace Tests.Platforms
             // 10.3 adds the user's file sharing account.
             Assert.Equal(version.StartsWith("10.3") ? "fs" + m_tag : "", user.GetAttribute("file-sharing-id"));
             // From 10.2 on the mail service has its own IP list.
-            Assert.Equal(version.StartsWith("10.0") ? 0 : 1, domain.SelectNodes("mailsystem/properties/ip[ip-address='192.0.2.51']").Count);
+            Assert.Equal(string.Compare(version, "10.2") < 0 ? 0 : 1, domain.SelectNodes("mailsystem/properties/ip[ip-address='192.0.2.51']").Count);
 
             // 10.3 adds the file sharing folder to the server's content.
             Assert.Equal(version.StartsWith("10.3") ? 1 : 0, root.SelectNodes("server/content/cid[@type='fileSharingContent'][content-file='shared.txt']").Count);

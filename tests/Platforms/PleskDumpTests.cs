@@ -7,8 +7,8 @@ using Xunit;
 
 namespace Tests.Platforms
 {
-    // A dump of the selected accounts through the panel 10.0, 10.2 and 10.3 platforms' agents, written by
-    // the version's dump agent into the dump folder.
+    // A dump of the selected accounts through the panel 10.0-10.3 and small business platforms' agents,
+    // written by the version's dump agent into the dump folder.
     public class PleskDumpTests : IDisposable
     {
         private PanelSetup m_panel;
@@ -23,13 +23,28 @@ namespace Tests.Platforms
                 Directory.Delete(m_dir, true);
         }
 
-        [Theory]
-        [InlineData("10.0.1")]
-        [InlineData("10.2.0")]
-        [InlineData("10.3.1")]
-        public void PrepareDumpWritesTheSelectedAccounts(string version)
+        private static IMigratorPlatform platformFor(string version, string edition)
         {
-            m_panel = new PanelSetup(version);
+            if (edition == "smb")
+                return new SmbMigratorPlatformImpl();
+            switch (version.Substring(0, 4))
+            {
+                case "10.0": return new Plesk100MigratorPlatformImpl();
+                case "10.1": return new Plesk101MigratorPlatformImpl();
+                case "10.2": return new Plesk102MigratorPlatformImpl();
+                default: return new Plesk103MigratorPlatformImpl();
+            }
+        }
+
+        [Theory]
+        [InlineData("10.0.1", "")]
+        [InlineData("10.1.0", "")]
+        [InlineData("10.2.0", "")]
+        [InlineData("10.3.1", "")]
+        [InlineData("10.3.1", "smb")]
+        public void PrepareDumpWritesTheSelectedAccounts(string version, string edition)
+        {
+            m_panel = new PanelSetup(version, edition);
             object ip = m_panel.Insert("insert into ip_addresses (ip_address, type) values ('192.0.2.31', 'shared')");
             m_panel.Insert("insert into Repository (rep_id, component_id) values (@p0, @p0)", ip);
             object admin = m_panel.Insert("insert into clients (login, type, pool_id) values (@p0, 'admin', @p1)", "ad" + m_tag, ip);
@@ -37,8 +52,7 @@ namespace Tests.Platforms
             object domain = m_panel.Insert("insert into domains (name, displayName, cl_id, vendor_id) values (@p0, @p0, @p1, @p2)", "du" + m_tag + ".test", client, admin);
             m_panel.Insert("insert into hosting (dom_id, ip_address_id) values (@p0, @p1)", domain, ip);
 
-            IMigratorPlatform platform = version.StartsWith("10.0") ? new Plesk100MigratorPlatformImpl() :
-                version.StartsWith("10.2") ? (IMigratorPlatform)new Plesk102MigratorPlatformImpl() : new Plesk103MigratorPlatformImpl();
+            IMigratorPlatform platform = platformFor(version, edition);
             Assert.True(platform.PlatformDetected);
             IAgent agent = platform.GetAgent(Guid.NewGuid());
             Assert.True(agent.Initialize(null));
