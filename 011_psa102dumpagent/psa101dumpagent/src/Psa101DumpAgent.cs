@@ -1,6 +1,6 @@
 /*
- * The panel 10.1 dump agent: the 10.0 agent reporting dump version "10.1", with its own server,
- * domain and site objects and dumpers that the 10.2 and 10.3 agents extend. psa101dump.PsaDumpEnv creates it.
+ * The panel 10.1 dump agent: the 10.0 agent reporting dump version "10.1", and the server, domain
+ * and site objects and dumpers that the 10.2 and 10.3 agents extend. psa101dump.PsaDumpEnv creates it.
  */
 using System;
 using System.Collections.Generic;
@@ -17,26 +17,6 @@ namespace psa101dumpagent
         public override string getDumpVersion()
         {
             return "10.1";
-        }
-
-        protected override psa9dumpagent.ServerDumpObject getServerDumpObject(Admin admin, Server server)
-        {
-            return new ServerDumpObject(this, admin, server);
-        }
-
-        protected override psa9dumpagent.PSADomainObject getPSADomainObject(object owner, Domain domain)
-        {
-            return new PSADomainObject(this, owner, domain);
-        }
-
-        public override psa100dumpagent.SiteDumpObject CreateSiteDumpObject(Psa9DumpAgent dumpAgent, object owner, Site site, Domain webspace, psa100dumpagent.SiteAppDumpObject webspaceSiteApps)
-        {
-            return new SiteDumpObject(dumpAgent, owner, site, webspace, webspaceSiteApps);
-        }
-
-        protected override psa9dumpagent.Dumpers.DumpersFactory getDumpersFactory()
-        {
-            return new Dumpers.DumpersFactory(this);
         }
     }
 
