@@ -26,6 +26,10 @@ namespace Tests.MailProviders
                 key.SetValue("Version", "10.0.0");
                 key.SetValue("InstallDir", InstallDir);
             }
+            // The provider's type keeps the server key found when it was first loaded; an earlier test
+            // (the provider list) may have loaded it before this key was written.
+            typeof(QuasazoMailSrvProvider).GetField("s_quasazoSettingsRegistryPath", BindingFlags.NonPublic | BindingFlags.Static)
+                .SetValue(null, @"SOFTWARE\IceWarp\IceWarp Server");
             QuasazoMailSrvProvider provider = new QuasazoMailSrvProvider();
             foreach (Type type in new[] { typeof(QuasazoCOM.APIObject), typeof(QuasazoCOM.AccountObject), typeof(QuasazoCOM.DomainObject) })
             {

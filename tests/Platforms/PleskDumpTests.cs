@@ -1,14 +1,15 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Xml;
 using ForeignMigratorCore;
 using PleskMigratorPlatform;
 using Xunit;
 
 namespace Tests.Platforms
 {
-    // A dump of the selected accounts through the panel 10.0-10.3 and small business platforms' agents,
-    // written by the version's dump agent into the dump folder.
+    // A dump of the selected accounts through the panel 8.6, 9.x, 10.0-10.3 and small business platforms'
+    // agents, written by the version's dump agent into the dump folder with the domain's hosting.
     public class PleskDumpTests : IDisposable
     {
         private PanelSetup m_panel;
@@ -29,6 +30,8 @@ namespace Tests.Platforms
                 return new SmbMigratorPlatformImpl();
             switch (version.Substring(0, 4))
             {
+                case "8.6.": return new Plesk86MigratorPlatform.Plesk86MigratorPlatformimpl();
+                case "9.5.": return new Plesk9MigratorPlatformImpl();
                 case "10.0": return new Plesk100MigratorPlatformImpl();
                 case "10.1": return new Plesk101MigratorPlatformImpl();
                 case "10.2": return new Plesk102MigratorPlatformImpl();
@@ -37,6 +40,8 @@ namespace Tests.Platforms
         }
 
         [Theory]
+        [InlineData("8.6.0", "")]
+        [InlineData("9.5.4", "")]
         [InlineData("10.0.1", "")]
         [InlineData("10.1.0", "")]
         [InlineData("10.2.0", "")]
@@ -49,8 +54,9 @@ namespace Tests.Platforms
             m_panel.Insert("insert into Repository (rep_id, component_id) values (@p0, @p0)", ip);
             object admin = m_panel.Insert("insert into clients (login, type, pool_id) values (@p0, 'admin', @p1)", "ad" + m_tag, ip);
             object client = m_panel.Insert("insert into clients (pname, login, pool_id, vendor_id) values ('Dump Client', @p0, @p1, @p2)", "du" + m_tag, ip, admin);
-            object domain = m_panel.Insert("insert into domains (name, displayName, cl_id, vendor_id) values (@p0, @p0, @p1, @p2)", "du" + m_tag + ".test", client, admin);
-            m_panel.Insert("insert into hosting (dom_id, ip_address_id) values (@p0, @p1)", domain, ip);
+            object domain = m_panel.Insert("insert into domains (name, displayName, cl_id, vendor_id, htype) values (@p0, @p0, @p1, @p2, 'vrt_hst')", "du" + m_tag + ".test", client, admin);
+            object sysUser = m_panel.Insert("insert into sys_users (login) values (@p0)", "du" + m_tag);
+            m_panel.Insert("insert into hosting (dom_id, ip_address_id, sys_user_id, www_root) values (@p0, @p1, @p2, 'httpdocs')", domain, ip, sysUser);
 
             IMigratorPlatform platform = platformFor(version, edition);
             Assert.True(platform.PlatformDetected);
@@ -65,9 +71,11 @@ namespace Tests.Platforms
 
             Assert.Equal(AgentStatus.Dumped, agent.Status);
             Assert.Equal(DraveVio.Msc.psabackupDumpFormatId, result.m_FormatID);
-            Assert.Equal(new Version(version.Substring(0, 4)), result.m_FormatVersion);
-            Assert.Contains(Directory.GetFiles(m_dir, "*.xml", SearchOption.AllDirectories),
-                f => File.ReadAllText(f).Contains("du" + m_tag + ".test"));
+            Assert.Equal(new Version(version.Remove(version.LastIndexOf('.'))), result.m_FormatVersion);
+            XmlDocument dump = new XmlDocument();
+            dump.Load(Directory.GetFiles(m_dir, "dump.xml", SearchOption.AllDirectories).Single());
+            Assert.Equal("du" + m_tag, dump.SelectSingleNode(string.Format(
+                "//domain[@name='du{0}.test']/phosting/preferences/sysuser/@name", m_tag)).Value);
         }
     }
 }

@@ -154,7 +154,8 @@ namespace psa9dumpagent
 
         protected virtual void dumpPhosting()
         {
-            Domain.phosting = dumpPhosting<Phosting>();
+            // A domain's phosting property holds DomainPhosting; a webspace's site (10.x) keeps Phosting.
+            Domain.phosting = Domain is Domain ? dumpPhosting<DomainPhosting>() : dumpPhosting<Phosting>();
         }
 
         /// <summary>The physical hosting of the domain (hosting row), with its users, subdomains, applications and content.</summary>
