@@ -17,11 +17,12 @@ namespace Tests.MailProviders
     /// </summary>
     public class QuasazoTests
     {
+        const string ServerKey = @"SOFTWARE\IceWarp\IceWarp Server";
         static readonly string InstallDir = Path.Combine(Path.GetTempPath(), "h9-quasazo");
 
         static QuasazoMailSrvProvider Provider()
         {
-            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\IceWarp\IceWarp Server"))
+            using (RegistryKey key = Registry.LocalMachine.CreateSubKey(ServerKey))
             {
                 key.SetValue("Version", "10.0.0");
                 key.SetValue("InstallDir", InstallDir);
@@ -29,7 +30,7 @@ namespace Tests.MailProviders
             // The provider's type keeps the server key found when it was first loaded; an earlier test
             // (the provider list) may have loaded it before this key was written.
             typeof(QuasazoMailSrvProvider).GetField("s_quasazoSettingsRegistryPath", BindingFlags.NonPublic | BindingFlags.Static)
-                .SetValue(null, @"SOFTWARE\IceWarp\IceWarp Server");
+                .SetValue(null, ServerKey);
             QuasazoMailSrvProvider provider = new QuasazoMailSrvProvider();
             foreach (Type type in new[] { typeof(QuasazoCOM.APIObject), typeof(QuasazoCOM.AccountObject), typeof(QuasazoCOM.DomainObject) })
             {
