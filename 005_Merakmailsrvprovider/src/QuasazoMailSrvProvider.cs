@@ -101,6 +101,8 @@ namespace Merakmailsrvprovider
 		{
 			// Reads the Version string value from the detected key; returns null when the key
 			// cannot be opened.
+			if ( s_quasazoSettingsRegistryPath == null )
+				return null;
 			using ( RegistryKey key = Registry.LocalMachine.OpenSubKey(s_quasazoSettingsRegistryPath) )
 			{
 				if ( key != null )
@@ -145,6 +147,8 @@ namespace Merakmailsrvprovider
 		{
 			// Returns the InstallDir value; relative autoresponder and list file paths are
 			// resolved under its config subfolder.
+			if ( s_quasazoSettingsRegistryPath == null )
+				return null;
 			using ( RegistryKey key = Registry.LocalMachine.OpenSubKey(s_quasazoSettingsRegistryPath) )
 			{
 				if ( key != null )
@@ -657,6 +661,8 @@ namespace Merakmailsrvprovider
 						}
 					}
 				}
+
+				accountClass.InvokeMember ("FindDone", BindingFlags.InvokeMethod, null, accountObj, null );
 			}
 		}
 
@@ -688,16 +694,18 @@ namespace Merakmailsrvprovider
 				if ( args[2] != string.Empty )
 					s += ";PWD=" + args[2];
 
-				OdbcConnection dbc = new OdbcConnection (s);
-		
-				dbc.Open();
-
-				OdbcCommand dbCmd  = new OdbcCommand ( args[3], dbc);
-				OdbcDataReader reader = dbCmd.ExecuteReader();
-
-				while ( reader.Read () )
+				using ( OdbcConnection dbc = new OdbcConnection (s) )
 				{
-					account.AddMailListAddress( reader.GetString(0) );
+					dbc.Open();
+
+					using ( OdbcCommand dbCmd  = new OdbcCommand ( args[3], dbc) )
+					using ( OdbcDataReader reader = dbCmd.ExecuteReader() )
+					{
+						while ( reader.Read () )
+						{
+							account.AddMailListAddress( reader.GetString(0) );
+						}
+					}
 				}
 			}
 			else
@@ -766,6 +774,7 @@ namespace Merakmailsrvprovider
 				if ( false == (bool)accountClass.InvokeMember ("Open", BindingFlags.InvokeMethod, null, accountObj, new string[] { MailAccount.UserName }) )
 				{
 					ok = false;
+					accountObj = null;
 
 					Object	api = Activator.CreateInstance(apiClass);
 
@@ -1009,6 +1018,8 @@ namespace Merakmailsrvprovider
 								if ( len == string.Empty || fname.EndsWith ( len ) == false )
 									fs.Position = 0;
 							}
+							else
+								fs.Position = 0;
 
 							msg.LoadBodyFromStream ( fs );
 							Dumper.DumpMessage ( msg );

@@ -78,6 +78,21 @@ namespace Tests.MailProviders
             Assert.Equal("pw-kim", kim.UserPassword);
         }
 
+        /// <summary>A server's domain object that opens no domain.</summary>
+        public class UnopenedDomainObject
+        {
+            public bool Open(string name) { return false; }
+        }
+
+        [Fact]
+        public void Accounts_MissingAccountNotFoundWhenDomainsDoNotOpen()
+        {
+            QuasazoMailSrvProvider provider = Provider();
+            Accounts(provider, "acc.example", "kim");
+            typeof(QuasazoMailSrvProvider).GetField("domainClass", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(provider, typeof(UnopenedDomainObject));
+            Assert.False(provider.CheckAccount(new CMailAccount("nobody@acc.example", "", "acc.example")));
+        }
+
         [Fact]
         public void Messages_BackedUpWithFlagsAndRestored()
         {
