@@ -988,7 +988,8 @@ namespace MailEnablemailsrvprovider
 
 		/// <summary>
 		/// For each account, the post office must already exist; a missing login is created with
-		/// the account's password, and a missing mailbox is added. Failures are logged per account,
+		/// the account's password, its post office as account and status 1, and a missing mailbox
+		/// is added. Failures are logged per account,
 		/// and the loop goes on with the next one.
 		/// </summary>
 		protected override void DoRestoreAccounts(CAccountMng AccountMng)
@@ -1013,6 +1014,8 @@ namespace MailEnablemailsrvprovider
 						if ((int)loginClass.InvokeMember("GetLogin", System.Reflection.BindingFlags.InvokeMethod, null, lg, null) != 1)
 						{
 							loginClass.InvokeMember("Password", System.Reflection.BindingFlags.SetProperty, null, lg, new object[] { AccountMng[i].UserPassword });
+							loginClass.InvokeMember("Account", System.Reflection.BindingFlags.SetProperty, null, lg, new object[] { AccountMng[i].DomainName });
+							loginClass.InvokeMember("Status", System.Reflection.BindingFlags.SetProperty, null, lg, new object[] { 1 });
 							if ((int)loginClass.InvokeMember("AddLogin", System.Reflection.BindingFlags.InvokeMethod, null, lg, null) != 1)
 								throw new MailSrvProviderException(string.Format("Failed to create {0} login", AccountMng[i].DisplayName));
 							MailLogger.Info(string.Format("Login {0} was created", AccountMng[i].DisplayName));
