@@ -15,7 +15,7 @@ namespace psa103dumpagent
 		{
 			base.dump();
 
-			using (PSASQLRecordSet rs = this.DumpEnv.db.query(String.Format("SELECT smb_servicePermissionAccounts.externalId FROM smb_servicePermissionAccounts INNER JOIN smb_servicePermissions ON smb_servicePermissionAccounts.servicePermissionId = smb_servicePermissions.id INNER JOIN smb_serviceProviders ON smb_serviceProviders.id = smb_servicePermissions.serviceProviderId INNER JOIN smb_users ON smb_users.id = smb_servicePermissionAccounts.userId WHERE smb_serviceProviders.classname ='Smb_Service_Provider_FileSharing' AND smb_servicePermissions.permissionCode='sharing' AND smb_users.login = '{0}'", escapeSqlString(_user.name))))
+			using (PSASQLRecordSet rs = this.DumpEnv.db.query("SELECT smb_servicePermissionAccounts.externalId FROM smb_servicePermissionAccounts INNER JOIN smb_servicePermissions ON smb_servicePermissionAccounts.servicePermissionId = smb_servicePermissions.id INNER JOIN smb_serviceProviders ON smb_serviceProviders.id = smb_servicePermissions.serviceProviderId INNER JOIN smb_users ON smb_users.id = smb_servicePermissionAccounts.userId WHERE smb_serviceProviders.classname ='Smb_Service_Provider_FileSharing' AND smb_servicePermissions.permissionCode='sharing' AND smb_users.login = '?'", _user.name))
 			{
 				if (!rs.next())
 				{
@@ -26,11 +26,6 @@ namespace psa103dumpagent
 					_user.fileSharingId = rs["externalId"];
 				}
 			}
-		}
-
-		private static string escapeSqlString(string value)
-		{
-			return String.IsNullOrEmpty(value) ? value : value.Replace("'", "''");
 		}
 	}
 }
