@@ -107,7 +107,7 @@ namespace psa102dumpagent
             {
                 domPhosting.properties = new PhostingProperties();
             }
-            domPhosting.properties.ip = new IpDumper(DumpAgent).DumpServiceIps(Domain, ServiceType.forwarding);
+            domPhosting.properties.ip = new IpDumper(DumpAgent).DumpServiceIps(Domain, ServiceType.web);
         }
         protected override List<string> getDefaultCertsIds()
         {

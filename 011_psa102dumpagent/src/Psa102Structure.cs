@@ -1,7 +1,7 @@
 /*
  * Overrides how the structure learns which domains have physical hosting or forwarding. Each
  * override runs a query that joins domains to the hosting or forwarding table. For every returned
- * display name, it marks the domain data as hosted and stores the IPs of its forwarding service.
+ * display name, it marks the domain data as hosted and stores the IPs of its web or forwarding service.
  */
 using System;
 using psa100dumpagent;
@@ -26,13 +26,13 @@ namespace psa102dumpagent
         {
             fillDataFromHostingQuery("select d.`displayName`" +
             "FROM domains d, hosting h " +
-            "WHERE h.`dom_id` = d.`id`");
+            "WHERE h.`dom_id` = d.`id`", ServiceType.web);
         }
         protected override void fillForwardingInfo()
         {
             fillDataFromHostingQuery("select d.`displayName`" +
             "FROM domains d, forwarding f " +
-            "WHERE f.`dom_id` = d.`id`");
+            "WHERE f.`dom_id` = d.`id`", ServiceType.forwarding);
         }
 
         /// <summary>
@@ -40,7 +40,7 @@ namespace psa102dumpagent
         /// forwarding rows set hasHosting to true. A domain returned twice has its ips overwritten
         /// by the later row.
         /// </summary>
-        private void fillDataFromHostingQuery(String query)
+        private void fillDataFromHostingQuery(String query, ServiceType serviceType)
         {
             using (PSASQLRecordSet rs = Env.db.query(query))
             {
@@ -48,7 +48,7 @@ namespace psa102dumpagent
                 {
                     Psa9Structure.DomainData domData = getDomainData(rs[0]);
                     domData.hasHosting = true;
-                    domData.ips = new IpDumper(m_dumpAgent).GetServiceIps(domData.id, ServiceType.forwarding);
+                    domData.ips = new IpDumper(m_dumpAgent).GetServiceIps(domData.id, serviceType);
                 }
             }
         }
