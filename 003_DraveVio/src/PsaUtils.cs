@@ -114,6 +114,8 @@ namespace DraveVio
         public static Version getPSABUVersion()
         {
             Version psaVersion = getPSAVersion();
+            if (psaVersion == null)
+                return null;
             Version psaVersionMajor = new Version(psaVersion.Major, psaVersion.Minor);
             Logger.Info(string.Format("getPSABUVersion: ({0})", psaVersionMajor));
             return psaVersionMajor;

@@ -57,19 +57,20 @@ namespace DraveVio
                 xslT.Load(XSLFile);
                 // create an XmlTextWriter object (to save the html-results)
 
-                XmlTextWriter writer = new XmlTextWriter(outputXMLFile,
-                                                         (Encoding)null);
+                using (XmlTextWriter writer = new XmlTextWriter(outputXMLFile,
+                                                             (Encoding)null))
+                {
+                    // set the formatting-property of the XmlTextWriter to indented
+                    // this makes the output much more readable
+                    writer.Formatting = Formatting.Indented;
 
-                // set the formatting-property of the XmlTextWriter to indented
-                // this makes the output much more readable
-                writer.Formatting = Formatting.Indented;
-
-                // The transform reads from a navigator over the root element; the writer, created
-                // with a null encoding, writes UTF-8 and adds no encoding declaration, and the
-                // null resolver stops the stylesheet from loading other documents.
-                xslT.Transform(x, (XsltArgumentList)null, writer, (XmlResolver)null);
-                // close the writer
-                writer.Close();
+                    // The transform reads from a navigator over the root element; the writer, created
+                    // with a null encoding, writes UTF-8 and adds no encoding declaration, and the
+                    // null resolver stops the stylesheet from loading other documents.
+                    xslT.Transform(x, (XsltArgumentList)null, writer, (XmlResolver)null);
+                    // close the writer
+                    writer.Close();
+                }
             }
             catch (Exception e)
             {
