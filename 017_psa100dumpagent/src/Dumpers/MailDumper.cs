@@ -55,7 +55,7 @@ namespace psa100dumpagent.Dumpers
                         psadumpschema.MailAutoresponder responder = dumpAutoresponder(respRs);
 
                         //10.3.5-b37533 - fix for html content type 
-                        if(responder.contentType == "html")
+                        if(responder != null && responder.contentType == "html")
                             responder.contentType = "text/html";
 
                         if (responder != null)

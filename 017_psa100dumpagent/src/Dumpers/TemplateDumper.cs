@@ -81,7 +81,7 @@ namespace psa100dumpagent.Dumpers
                         {
                             checkTemplateItemNameAllowed(type, TemplateItemName.overuse);
 
-                            if(String.Compare(templateItemsData["overuse_notify"], Boolean.TrueString, true) == 0)
+                            if(templateItemsData.ContainsKey("overuse_notify") && String.Compare(templateItemsData["overuse_notify"], Boolean.TrueString, true) == 0)
                                 item = new TemplateItem("not_suspend_notify");
                             else
                                 item = new TemplateItem("not_suspend");  
