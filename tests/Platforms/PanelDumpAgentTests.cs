@@ -39,13 +39,14 @@ namespace Tests.Platforms
             m_panel.Insert("insert into mail (mail_name, dom_id, postbox, account_id) values ('info', @p0, 'true', @p1)", domain, account);
             object db = m_panel.Insert("insert into data_bases (name, dom_id) values (@p0, @p1)", "db" + m_tag, domain);
             m_panel.Insert("insert into db_users (login, db_id) values (@p0, @p1)", "dbu" + m_tag, db);
-            m_panel.Insert("insert into DomainServices (dom_id, type, ipCollectionId) values (@p0, 'mail', @p0)", domain);
+            m_panel.Insert("insert into DomainServices (dom_id, type, ipCollectionId) values (@p0, 'mail', @p0), (@p0, 'web', @p0)", domain);
             m_panel.Insert("insert into IpAddressesCollections (ipCollectionId, ipAddressId) values (@p0, @p1)", domain, ip);
 
             m_panel.Insert("insert into domains (name, displayName, cl_id, vendor_id, htype, webspace_id) values (@p0, @p0, @p1, @p2, 'vrt_hst', @p3)", "si" + m_tag + ".test", client, reseller, domain);
             m_panel.Insert("insert into hosting (dom_id, www_root) values (last_insert_id(), 'site')");
             object role = m_panel.Insert("insert into smb_roles (name, ownerId) values (@p0, @p1)", "ro" + m_tag, client);
-            object user = m_panel.Insert("insert into smb_users (login, contactName, ownerId, roleId) values (@p0, 'Site Editor', @p1, @p2)", "us" + m_tag, client, role);
+            // A login with a backslash, as a Windows account's.
+            object user = m_panel.Insert("insert into smb_users (login, contactName, ownerId, roleId) values (@p0, 'Site Editor', @p1, @p2)", "us" + m_tag + "\\ed", client, role);
             object provider = m_panel.Insert("insert into smb_serviceProviders (classname) values ('Smb_Service_Provider_FileSharing')");
             object sharing = m_panel.Insert("insert into smb_servicePermissions (serviceProviderId, permissionCode) values (@p0, 'sharing')", provider);
             m_panel.Insert("insert into smb_servicePermissionAccounts (servicePermissionId, userId, externalId) values (@p0, @p1, @p2)", sharing, user, "fs" + m_tag);
@@ -86,13 +87,14 @@ namespace Tests.Platforms
             Assert.Equal("dbu" + m_tag, domain.SelectSingleNode(string.Format("databases[@name='db{0}']/dbuser/@name", m_tag)).Value);
             Assert.Equal("fu" + m_tag, domain.SelectSingleNode("phosting/preferences/sysuser/@name").Value);
             Assert.Equal("site", domain.SelectSingleNode(string.Format("phosting/sites/site[@name='si{0}.test']/phosting/@www-root", m_tag)).Value);
-            XmlElement user = (XmlElement)client.SelectSingleNode(string.Format("users/user[@name='us{0}']", m_tag));
+            XmlElement user = (XmlElement)client.SelectSingleNode(string.Format("users/user[@name='us{0}\\ed']", m_tag));
             Assert.Equal("ro" + m_tag, user.SelectSingleNode("limits-and-permissions/role-ref").InnerText);
             Assert.NotNull(client.SelectSingleNode(string.Format("roles/role[@name='ro{0}']", m_tag)));
             // 10.3 adds the user's file sharing account.
             Assert.Equal(version.StartsWith("10.3") ? "fs" + m_tag : "", user.GetAttribute("file-sharing-id"));
-            // From 10.2 on the mail service has its own IP list.
+            // From 10.2 on the mail service and the hosting have their own IP lists.
             Assert.Equal(string.Compare(version, "10.2") < 0 ? 0 : 1, domain.SelectNodes("mailsystem/properties/ip[ip-address='192.0.2.51']").Count);
+            Assert.Equal(string.Compare(version, "10.2") < 0 ? 0 : 1, domain.SelectNodes("phosting/properties/ip[ip-address='192.0.2.51']").Count);
 
             // 10.3 adds the file sharing folder to the server's content.
             Assert.Equal(version.StartsWith("10.3") ? 1 : 0, root.SelectNodes("server/content/cid[@type='fileSharingContent'][content-file='shared.txt']").Count);

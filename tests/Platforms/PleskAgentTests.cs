@@ -71,6 +71,13 @@ namespace Tests.Platforms
         }
 
         [Fact]
+        public void NoDumpFormatVersionWithoutThePanel()
+        {
+            PanelSetup.RemovePanel();
+            Assert.Null(DraveVio.PsaUtils.getPSABUVersion());
+        }
+
+        [Fact]
         public void IpMapHasAllAddressesOrThoseOfTheSelectedAccounts()
         {
             object shared = addIp("192.0.2.21", "shared");
