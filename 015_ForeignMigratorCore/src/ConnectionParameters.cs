@@ -247,16 +247,18 @@ namespace ForeignMigratorCore
 				m_hostEntry = Dns.EndGetHostEntry(ar);
 
 				m_IsLocal = IsLocalAddress(m_hostEntry);
-
+			}
+			catch (Exception)
+			{
+			}
+			finally
+			{
 				// оповещаем о результате
 				lock (this)
 				{
 					if (m_ResultEvent != null)
 						m_ResultEvent.Set();
 				}
-			}
-			catch (Exception)
-			{
 			}
 		}
 

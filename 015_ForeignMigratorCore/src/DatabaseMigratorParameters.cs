@@ -47,6 +47,8 @@ namespace ForeignMigratorCore
 					if (Address == "0" || Address == String.Empty)
 						Address = null;
 				}
+				else
+					Address = null;
 			}
 			return Address;
 

@@ -67,9 +67,10 @@ namespace ForeignMigratorCore
 
 			if (zones != null && zones != String.Empty)
 			{
-				foreach (String name in zones.Split(','))
+				foreach (String zone in zones.Split(','))
 				{
-					if (name.Trim() != String.Empty && !hashtable.ContainsKey(name.ToLower()))
+					String name = zone.Trim();
+					if (name != String.Empty && !hashtable.ContainsKey(name.ToLower()))
 						hashtable.Add(name.ToLower(), name);
 				}
 			}
