@@ -39,11 +39,13 @@ namespace WinAgent
                     Logger.Logger.Error(new Win32Exception(Marshal.GetLastWin32Error()).Message);
                     throw new InvalidUserLoginPasswordException();
                 }
-                WindowsIdentity wiId = new WindowsIdentity(hToken);
-                WindowsPrincipal wpPrincipal = new WindowsPrincipal(wiId);
-                if (!wpPrincipal.IsInRole(WindowsBuiltInRole.Administrator))
+                using (WindowsIdentity wiId = new WindowsIdentity(hToken))
                 {
-                    throw new UserIsNotAdministratorException();
+                    WindowsPrincipal wpPrincipal = new WindowsPrincipal(wiId);
+                    if (!wpPrincipal.IsInRole(WindowsBuiltInRole.Administrator))
+                    {
+                        throw new UserIsNotAdministratorException();
+                    }
                 }
             }
             finally

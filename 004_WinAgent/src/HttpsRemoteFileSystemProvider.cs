@@ -294,7 +294,9 @@ namespace WinAgent
                 {
                     try
                     {
-                        unpublishDirectory(vdirToUserMapping[vdirName], vdirName, directoryToVdirMapping[vdirName]);
+                        string login;
+                        vdirToUserMapping.TryGetValue(vdirName, out login);
+                        unpublishDirectory(login, vdirName, directoryToVdirMapping[vdirName]);
                     }
                     catch (Exception e)
                     {

@@ -187,16 +187,17 @@ namespace WinAgent
             ObjectQuery cpuquery = new ObjectQuery("SELECT AddressWidth FROM Win32_Processor");
 
 
-            ManagementObjectSearcher searcher = new ManagementObjectSearcher(scope, cpuquery);
-
-            ManagementObjectCollection coll = searcher.Get();
-            // A single processor with a 64-bit address width is enough to report a 64-bit OS; no
-            // rows gives false.
-            foreach (ManagementObject mo in coll)
+            using (ManagementObjectSearcher searcher = new ManagementObjectSearcher(scope, cpuquery))
+            using (ManagementObjectCollection coll = searcher.Get())
             {
-                if (mo["AddressWidth"].ToString() == "64")
+                // A single processor with a 64-bit address width is enough to report a 64-bit OS; no
+                // rows gives false.
+                foreach (ManagementObject mo in coll)
                 {
-                    return true;
+                    if (mo["AddressWidth"].ToString() == "64")
+                    {
+                        return true;
+                    }
                 }
             }
             return false;
@@ -343,14 +344,17 @@ namespace WinAgent
             // The first key opens the session, and repeating the same key does nothing. A
             // different key while a session is open throws WinAgentAlreadyUsedException. Because
             // the key is static, this rule holds across all instances.
-            if (m_sesionKey == Guid.Empty)
+            lock (m_sessionLock)
             {
-                Logger.Logger.Debug(WALocalization.GetString("MSG_OPEN_SESSION_KEY", sessionKey));
-                m_sesionKey = sessionKey;
-            }
-            else if (m_sesionKey != sessionKey)
-            {
-                throw new WinAgentAlreadyUsedException();
+                if (m_sesionKey == Guid.Empty)
+                {
+                    Logger.Logger.Debug(WALocalization.GetString("MSG_OPEN_SESSION_KEY", sessionKey));
+                    m_sesionKey = sessionKey;
+                }
+                else if (m_sesionKey != sessionKey)
+                {
+                    throw new WinAgentAlreadyUsedException();
+                }
             }
         }
         
@@ -696,6 +700,10 @@ namespace WinAgent
         /// Static, so all instances share one session; Guid.Empty means no session is open.
         /// </summary>
         private static Guid m_sesionKey;
+        /// <summary>
+        /// Guards the check and set of m_sesionKey in OpenSession.
+        /// </summary>
+        private static readonly object m_sessionLock = new object();
         /// <summary>
         /// Config strings keyed by platform ID, set by InitializeScout.
         /// </summary>
