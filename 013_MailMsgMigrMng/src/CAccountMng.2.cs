@@ -122,8 +122,12 @@ namespace MailMsgMigrMng
 						// Holds the dom_name of the enclosing Domain element; MailList and MailBox
 						// elements met while this is null are skipped.
 						string CurrentDomain = null;
-						while(xmlReader.Read())
+						// Set after ReadOuterXml, which leaves the reader on the node that follows
+						// the element; that node is then handled without another Read.
+						bool NextNodeRead = false;
+						while(NextNodeRead || xmlReader.Read())
 						{
+							NextNodeRead = false;
 							MailLogger.Debug(xmlReader.NodeType.ToString(), xmlReader.Name);
 							if(xmlReader.NodeType == XmlNodeType.Element)
 							{
@@ -141,6 +145,7 @@ namespace MailMsgMigrMng
 												// children, so elements nested inside never reach
 												// this switch.
 												MailList.readMailListDataFromPleskDump(xmlReader.ReadOuterXml());
+												NextNodeRead = true;
 												Add(MailList);
 											}
 										}
@@ -151,6 +156,7 @@ namespace MailMsgMigrMng
 											{
 												CMailAccount MailBox = new CMailAccount(xmlReader.GetAttribute("mail_name"), String.Empty, CurrentDomain);
 												MailBox.readMailBoxDataFromPleskDump(xmlReader.ReadOuterXml());
+												NextNodeRead = true;
 												Add(MailBox);
 											}
 										}
@@ -406,19 +412,21 @@ namespace MailMsgMigrMng
 			{
 				string UsrName;
 				string DomName;
-				// A null domain lets the caller pass a full address; the domain part found in it
-				// is used for matching.
+				// A null domain lets the caller pass a full address; its user and domain parts
+				// are used for matching.
 				CMailAccount.SplitMailAccount(UserName, out UsrName, out DomName);
 				if((DomName != null) && (DomName != String.Empty))
 				{
+					UserName = UsrName;
 					DomainName = DomName;
 				}
 			}
 			
-			// Matching ignores case. If no domain could be found, DomainName stays null, nothing
-			// matches, and the method returns null.
+			// Matching ignores case and compares user names without their domain part. If no
+			// domain could be found, DomainName stays null, nothing matches, and the method
+			// returns null.
 			for(int i=0; i<this.Count; i++)
-			if((this[i].UserName.ToLower() == UserName.ToLower()) &&
+			if((this[i].UserNameWithoutDomain.ToLower() == UserName.ToLower()) &&
 				(DomainName!=null) && (this[i].DomainName.ToLower() == DomainName.ToLower()))
 			{
 				return this[i];

@@ -812,8 +812,8 @@ namespace MailMsgMigrMng
 
 		public override bool Equals(object obj)
 		{
-			// Two accounts are equal when their domain fields are identical (both null counts as
-			// identical) and their user names match ignoring case; null or another type gives
+			// Two accounts are equal when their domain fields match ignoring case (both null counts
+			// as a match) and their user names match ignoring case; null or another type gives
 			// false. The domain field is compared, not DomainName.
 			CMailAccount anotherAccount = (obj as CMailAccount);
 			
@@ -825,7 +825,7 @@ namespace MailMsgMigrMng
 					)
 					return false;
 
-				if (this.m_domain != anotherAccount.m_domain)
+				if ((this.m_domain == null) != (anotherAccount.m_domain == null))
 					return false;
 
 				return	anotherAccount.UserName.ToLower() == this.UserName.ToLower();
@@ -850,8 +850,9 @@ namespace MailMsgMigrMng
 		}
 		public override int GetHashCode()
 		{
-			// The hash is built from the combined user name and domain.
-			return this.UserNameWithDomain.GetHashCode();
+			// The hash is built from the combined user name and domain in lower case, as Equals
+			// ignores their case.
+			return this.UserNameWithDomain.ToLower().GetHashCode();
 		}
 
 		// Mail Lists

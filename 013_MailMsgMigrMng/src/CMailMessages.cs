@@ -208,12 +208,13 @@ namespace MailMsgMigrMng
 				string	res;
 
 				res=UID;
+				char[] invalidChars=Path.GetInvalidFileNameChars();
 
-				for (int i=0; i<Path.InvalidPathChars.Length; i++)
+				for (int i=0; i<invalidChars.Length; i++)
 				{
-					if (res.IndexOf(Path.InvalidPathChars[i])>=0)
+					if (res.IndexOf(invalidChars[i])>=0)
 					{
-						res=res.Replace(Path.InvalidPathChars[i],DefaultChar);
+						res=res.Replace(invalidChars[i],DefaultChar);
 					}
 				}
 

@@ -318,7 +318,7 @@ namespace MailMsgMigrMng {
 
             // Any client attribute in the input is discarded; only the inner content is reused
             // under the new client value.
-            return string.Format("<{0} client=\"{1}\">{2}</{0}>", "Accounts", ClientAccount, DomainInfo);
+            return string.Format("<{0} client=\"{1}\">{2}</{0}>", "Accounts", System.Security.SecurityElement.Escape(ClientAccount), DomainInfo);
         }
         /// <summary>
         /// Устанавливает параметры работы провайдера<br></br>
@@ -593,6 +593,7 @@ namespace MailMsgMigrMng {
                         MailSrvProvider provider = MailSrvProvider.GetProvider(i, true);
                         if (provider != null && provider.CanBackupAccounts) {
                             try {
+                                this.addUsedProviders(provider);
                                 provider.BackupAccounts(accountMng);
                             }
                             catch (Exception e) {
@@ -741,8 +742,8 @@ namespace MailMsgMigrMng {
                         {
                             if (provider.CanBackupMessages)
                             {
-                                provider.BackupMessages(MailAccount, dumper);
                                 this.addUsedProviders(provider);
+                                provider.BackupMessages(MailAccount, dumper);
                             }
                             else
                             {
@@ -765,8 +766,8 @@ namespace MailMsgMigrMng {
                             MailSrvProvider provider = MailSrvProvider.GetProvider(i, true);
                             if (provider != null && provider.CanBackupMessages && provider.CanCheckAccount && provider.CheckAccount(MailAccount))
                             {
-                                provider.BackupMessages(MailAccount, dumper);
                                 this.addUsedProviders(provider);
+                                provider.BackupMessages(MailAccount, dumper);
                                 dumped = true;
                             }
                         }
@@ -782,8 +783,8 @@ namespace MailMsgMigrMng {
                                 {
                                     try
                                     {
-                                        provider.BackupMessages(MailAccount, dumper);
                                         this.addUsedProviders(provider);
+                                        provider.BackupMessages(MailAccount, dumper);
                                         dumped = true;
                                     }
                                     catch (Exception e)
@@ -1134,14 +1135,15 @@ namespace MailMsgMigrMng {
         /// the message to it. Address and port come from fixed literals, ProtocolLog copies the
         /// registered provider's LogginOn property, and Timeout is its TimeOut property divided by
         /// 1000 with integer division: "30000" becomes "30" and "1500" becomes "1". A TimeOut that
-        /// is not an integer makes int.Parse throw, which the caller ignores.
+        /// is not an integer makes int.Parse throw, which the caller ignores; the instance is kept
+        /// only once its parameters are loaded, so the next call tries again.
         /// </summary>
         private bool restoreUsingImap(CMailAccount MailAccount, CMailMessage message) {
             if (this.m_imapProvider == null) {
                 MailSrvProvider tmpProvider = MailSrvProvider.GetProvider("IMAP4", false);
                 if (tmpProvider != null) {
-                    this.m_imapProvider = (MailSrvProvider)Activator.CreateInstance(tmpProvider.GetType());
-                    this.m_imapProvider.LoadParameters(
+                    MailSrvProvider imapProvider = (MailSrvProvider)Activator.CreateInstance(tmpProvider.GetType());
+                    imapProvider.LoadParameters(
                         new string[]{
                             "Address", 
                             "Port", 
@@ -1165,6 +1167,7 @@ namespace MailMsgMigrMng {
                                         null).ToString()) / 1000)).ToString(),
                         }
                     );
+                    this.m_imapProvider = imapProvider;
                 }
             }
             // Returns false when IMAP4 is not registered or the instance is not installed; with no
