@@ -225,10 +225,11 @@ namespace TCPmailsrvprovider
 			try
 			{
 				string ServerAnswer=ReadLine().Trim();
-				// Only a "+ go ahead" prefix returns silently. Any other line is logged once per
-				// distinct text, and a timeout is only logged, so APPEND then sends the message
-				// anyway.
+				// Only a "+ go ahead" prefix returns silently. The tagged reply, such as a NO or BAD
+				// refusal, throws. Any other line is logged once per distinct text, and a timeout
+				// is only logged, so APPEND then sends the message anyway.
 				if (ServerAnswer.StartsWith("+ go ahead")) return;
+				if (ServerAnswer.StartsWith(currentCommand()+' ')) checkAnswer(ServerAnswer,true,"Append message.");
 				if ((m_lastGoAhead==null)||(m_lastGoAhead!=ServerAnswer))
 				{
 					m_lastGoAhead=ServerAnswer;
@@ -309,7 +310,7 @@ namespace TCPmailsrvprovider
 		protected override int DoGetMessagesCount()
 		{
 			MailLogger.Debug("Select folder "+getCurrentFolderName(false)+" native "+getCurrentFolderName(true));
-			sendCommand("SELECT "+getCurrentFolderName(true));
+			sendCommand("SELECT "+quoteString(getCurrentFolderName(true)));
 			try
 			{
 				// The SELECT_IMAP_FOLDER log line is the only use of this decoding. A decoding

@@ -124,13 +124,13 @@ namespace TCPmailsrvprovider
 					}
 					else
 					{
-						// A continuable account error ends this account's loop without being
-						// counted. Other continuable errors skip the message and count it. For
+						// Every continuable error is counted. A continuable account error ends
+						// this account's loop; other continuable errors skip the message. For
 						// example, with 10 messages and 2 failing, all 10 are tried and
 						// ERR_LOAD_MESSAGES reports 2 of 10.
+						ErrorCount++;
 						if (e is MailSrvProviderAccounException) break;
 						currentMessage++;
-						ErrorCount++;
 					}
 				}
 			}

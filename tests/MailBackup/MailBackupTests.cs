@@ -88,6 +88,19 @@ namespace Tests.MailBackup
         }
 
         [Fact]
+        public void BacksUpAFolderWhoseNameHasASpace()
+        {
+            MailUsers.Add("ivy@" + m_domain, "pw");
+            MailUsers.Append("ivy@" + m_domain, "pw", "Sent Items", "Sent by Ivy");
+            string accounts = write("accounts.xml", $"<Accounts><Domain Name=\"{m_domain}\"><Account Name=\"ivy\" Pwd=\"pw\"/></Domain></Accounts>");
+            string dump = Path.Combine(m_dir, "dump");
+
+            Run(null, "--dump=" + dump, "--account-file=" + accounts);
+
+            assertMessages(dump, "ivy@" + m_domain, "Sent by Ivy");
+        }
+
+        [Fact]
         public void WrongPasswordFailsOnlyThatAccount()
         {
             MailUsers.Add("bob@" + m_domain, "right", "For Bob");

@@ -13,16 +13,24 @@ namespace Tests.MailBackup
         public static void Add(string user, string password, params string[] subjects)
         {
             addUser(user, password);
+            Append(user, password, "INBOX", subjects);
+        }
+
+        /// <summary>Messages put into a folder of an added mailbox; a folder other than INBOX is created first.</summary>
+        public static void Append(string user, string password, string folder, params string[] subjects)
+        {
             using (TcpClient client = new TcpClient("127.0.0.1", 143))
             using (NetworkStream stream = client.GetStream())
             {
                 StreamReader reader = new StreamReader(stream, Encoding.ASCII);
                 reader.ReadLine();
                 command(stream, reader, $"a LOGIN \"{user}\" \"{password}\"\r\n");
+                if (folder != "INBOX")
+                    command(stream, reader, $"a CREATE \"{folder}\"\r\n");
                 foreach (string subject in subjects)
                 {
                     string message = $"From: test@localhost\r\nTo: {user}\r\nSubject: {subject}\r\n\r\nBody of {subject}\r\n";
-                    write(stream, $"a APPEND INBOX {{{Encoding.ASCII.GetByteCount(message)}}}\r\n");
+                    write(stream, $"a APPEND \"{folder}\" {{{Encoding.ASCII.GetByteCount(message)}}}\r\n");
                     if (!reader.ReadLine().StartsWith("+"))
                         throw new InvalidOperationException("APPEND refused");
                     command(stream, reader, message + "\r\n");
