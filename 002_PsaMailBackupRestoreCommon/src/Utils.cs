@@ -130,10 +130,11 @@ namespace PsaMailBackupRestoreCommon
 		}
 
 		/// <summary>
-		/// Reads trimmed lines and joins them without separators until the text parses as one
-		/// complete document. Incomplete text makes the parser throw; that is caught and another
-		/// line is read. Example: "&lt;Accounts&gt;" fails, "&lt;Domain Name='a'/&gt;" fails, then
-		/// "&lt;/Accounts&gt;" leaves root and last tag both Accounts, so reading stops.
+		/// Reads trimmed lines and joins them, each ended by a line feed, until the text parses as
+		/// one complete document or the input ends. Incomplete text makes the parser throw; that is
+		/// caught and another line is read. Example: "&lt;Accounts&gt;" fails, "&lt;Domain
+		/// Name='a'/&gt;" fails, then "&lt;/Accounts&gt;" leaves root and last tag both Accounts,
+		/// so reading stops.
 		/// </summary>
 		public static string ReadXmlFromConsole()
 		{
@@ -142,8 +143,10 @@ namespace PsaMailBackupRestoreCommon
 			bool finish = false;
 			while(!finish)
 			{
-                string line = Console.ReadLine().Trim();
-                res += line;
+                string line = Console.ReadLine();
+                if (line == null)
+                    break;
+                res += line.Trim() + "\n";
                 MailLogger.Debug("ReadXmlFromConsole read line");
 
 				try
