@@ -3,6 +3,7 @@ using System.Collections;
 using System.Runtime.Remoting;
 using System.Runtime.Remoting.Channels;
 using System.Runtime.Remoting.Channels.Tcp;
+using System.Runtime.Remoting.Messaging;
 using ForeignMigratorCoreCommon.RemotingTransport;
 using Xunit;
 
@@ -42,6 +43,18 @@ namespace Tests.Core
                 finally { ChannelServices.UnregisterChannel(client); }
             }
             finally { ChannelServices.UnregisterChannel(server); }
+        }
+
+        [Fact]
+        public void AnUnsecureMessageIsRefusedByTheSecureServer()
+        {
+            IServerChannelSink sink = new SecureServerChannelSinkProvider().CreateSink(null);
+            TransportHeaders headers = new TransportHeaders();
+            headers["sc_TransactionType"] = "5";
+            IMessage response;
+            ITransportHeaders responseHeaders;
+            System.IO.Stream responseStream;
+            Assert.Throws<SecureRemotingException>(() => sink.ProcessMessage(new ServerChannelSinkStack(), null, headers, null, out response, out responseHeaders, out responseStream));
         }
     }
 }

@@ -73,6 +73,10 @@ namespace ForeignMigratorCoreCommon.RemotingTransport
 					break;
 
 				case SecureTransaction.SendingUnsecureMessage:
+					if (m_requireSecurity)
+					{
+						throw new SecureRemotingException("Server requires a secure connection for this client");
+					}
 					serverProcess = ProcessUnsecureMessage(migrationSessionId, currentSessionKey, sinkStack, requestMsg, requestHeaders, requestStream, out responseMsg, out responseHeaders, out responseStream);
 					break;
 				case SecureTransaction.Uninitialized:
@@ -177,7 +181,10 @@ namespace ForeignMigratorCoreCommon.RemotingTransport
 				{
 					m_migrationSessions[migrationSessionId] = new List<Guid>();
 				}
-				m_migrationSessions[migrationSessionId].Add(sessionId);
+				if (!m_migrationSessions[migrationSessionId].Contains(sessionId))
+				{
+					m_migrationSessions[migrationSessionId].Add(sessionId);
+				}
 			}
 
 			// Get the client's public key.
