@@ -159,7 +159,7 @@ namespace ForeignMigratorCore
             }
             if (assembly == null && MigratorConfig.PMMSafeInstallDir != null)
             {
-                string fileName = Path.Combine(MigratorConfig.PMMInstallDir, text);
+                string fileName = Path.Combine(MigratorConfig.PMMSafeInstallDir, text);
                 assembly = LoadAssembly(fileName);
             }
             if (assembly == null && MigratorConfig.ZalnotorBinDir != null)

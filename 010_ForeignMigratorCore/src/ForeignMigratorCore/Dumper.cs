@@ -166,9 +166,7 @@ namespace ForeignMigratorCore
                     tar.CreateTgzArchiveFromDirectory(OutputTarFileName, DumpFolder, false);
                     try
                     {
-                        // Without the recursive flag, Directory.Delete throws if files remain, and
-                        // the folder is then left in place.
-                        Directory.Delete(DumpFolder);
+                        Directory.Delete(DumpFolder, true);
                     }
                     catch (Exception dirdelex)
                     {

@@ -31,7 +31,7 @@ namespace ForeignMigratorCore
                 case MigrLogType.CreateLog:
                 case MigrLogType.AppendToLog:
                     string dir = Path.GetDirectoryName(path);
-                    if (!Directory.Exists(dir))
+                    if (dir != String.Empty && !Directory.Exists(dir))
                         Directory.CreateDirectory(dir);
                     textWriter = logType == MigrLogType.AppendToLog ? File.AppendText(path) : File.CreateText(path);
                     break;
@@ -69,7 +69,7 @@ namespace ForeignMigratorCore
         /// <summary>
         /// If formatting throws ArgumentNullException or FormatException, nothing reaches the
         /// Logger; instead a diagnostic block with the raw message and each argument goes to
-        /// textWriter, which then must be non-null. Both cases write the same error text.
+        /// textWriter, or nowhere while it is null. Both cases write the same error text.
         /// </summary>
         public static void Add(ForeignMigratorCore.Logger.LogLevel logLevel, TextWriter textWriter, string logMsg, params object[] args)
         {
@@ -99,6 +99,8 @@ namespace ForeignMigratorCore
 
         private static void writeInternalError(TextWriter textWriter, string logMsg, object[] args, string errMsg)
         {
+            if (textWriter == null)
+                return;
             textWriter.WriteLine("-----------------------------------------------------------");
             textWriter.WriteLine(String.Format("Log Error \"{0}\": ", errMsg));
             textWriter.WriteLine("Message: ");

@@ -154,14 +154,18 @@ namespace ForeignMigratorCore
 
                         try
                         {
-                            // Needs a public parameterless constructor; types without one raise
-                            // MissingMethodException and are skipped.
+                            // Needs a public parameterless constructor; types without one, and
+                            // abstract types, raise a MemberAccessException and are skipped.
                             platform = Activator.CreateInstance(platformType) as IMigratorPlatform;
                         }
-                        catch (MissingMethodException)
+                        catch (MemberAccessException)
                         {
                             continue;
                         }
+
+                        // A type whose same-named interface is not this IMigratorPlatform is skipped.
+                        if (null == platform)
+                            continue;
 
                         // Each agent id gets the same instance and the same directory. Unlike the
                         // single-agent branch, the ids are not converted, the local-only filter is

@@ -241,7 +241,7 @@ namespace ForeignMigratorCore
             if (key == null) return string.Empty;
             StringBuilder sb = new StringBuilder(key);
             sb.Append(" (");
-            for (int i = 0; i < objects.Length; i++)
+            for (int i = 0; objects != null && i < objects.Length; i++)
             {
                 if (i > 0)
                     sb.Append(", ");

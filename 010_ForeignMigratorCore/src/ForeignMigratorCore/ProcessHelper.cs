@@ -5,6 +5,7 @@
  */
 using System;
 using System.Diagnostics;
+using System.Threading.Tasks;
 
 namespace ForeignMigratorCore
 {
@@ -22,12 +23,17 @@ namespace ForeignMigratorCore
             }
             try
             {
-                Process process = prepareProcess(fileName, args, true, true);
-                process.Start();
-                process.WaitForExit();
-                exitCode = process.ExitCode;
-                stdOut = process.StandardOutput.ReadToEnd();
-                stdErr = process.StandardError.ReadToEnd();
+                using (Process process = prepareProcess(fileName, args, true, true))
+                {
+                    process.Start();
+                    // Both pipes are drained while the child runs, so a child filling one of them
+                    // is not left waiting for a reader.
+                    Task<string> stdErrReader = process.StandardError.ReadToEndAsync();
+                    stdOut = process.StandardOutput.ReadToEnd();
+                    stdErr = stdErrReader.Result;
+                    process.WaitForExit();
+                    exitCode = process.ExitCode;
+                }
             }
             catch (Exception e)
             {

@@ -120,8 +120,7 @@ namespace ForeignMigratorCore
                     throw new ArgumentNullException("archiveFile");
 
                 // Only one output archive per instance: an open stream or archive is rejected, not
-                // replaced. Because the check sits inside the try, the catch below still closes
-                // the stream of the archive that was already open.
+                // replaced, and the catch below leaves the archive that was already open alone.
                 if (m_outStream != null)
                     throw new MigratorException(CoreLocalization.GetString("ERR_OUTPUT_STREAM_ALREADY_OPENED"));
 
@@ -144,9 +143,9 @@ namespace ForeignMigratorCore
             }
             catch (Exception e)
             {
-                // Only the stream is closed on failure; if the exception came from
-                // CreateOutputTarArchive, m_tarArchive was never set.
-                if (m_outStream != null)
+                // Only a stream this call opened is closed on failure; if the exception came
+                // from CreateOutputTarArchive, m_tarArchive was never set.
+                if (m_outStream != null && m_tarArchive == null)
                 {
                     m_outStream.Close();
                     m_outStream = null;

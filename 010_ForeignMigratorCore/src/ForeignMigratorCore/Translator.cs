@@ -128,7 +128,10 @@ namespace ForeignMigratorCore
                     }
                     // A null document is stored too, so a culture with no locale file is not
                     // probed on disk again; a file added later is only seen by a new process.
-                    m_langFiles.Add(culture, xmlDoc);
+                    // Two threads may both load an uncached culture: the writes are serialized, and
+                    // the later one replaces the earlier, equal document.
+                    lock (m_langFiles.SyncRoot)
+                        m_langFiles[culture] = xmlDoc;
                 }
                 return (XmlDocument)m_langFiles[culture];
             }

@@ -87,7 +87,7 @@ namespace ForeignMigratorCore
 				if (parent != null)
 					parent.AppendChild(childNode);
 				else
-					xmlDoc.AppendChild(childNode);
+					xmlDoc.DocumentElement.AppendChild(childNode);
 			}
 			catch (Exception err)
 			{
@@ -533,6 +533,8 @@ namespace ForeignMigratorCore
 
 			try
 			{
+				if (srcNode.NodeType != XmlNodeType.Element)
+					return cloneParent.AppendChild(xmlDoc.ImportNode(srcNode, true));
 				cloneNode = CreateNode(srcNode.Name, cloneParent);
 				foreach (XmlAttribute node in srcNode.Attributes)
 				{
@@ -608,7 +610,7 @@ namespace ForeignMigratorCore
 			{
 				XmlNodeList nodeList = SelectNodes2(parentNode, queryString);
 				foreach (XmlNode node in nodeList)
-					parentNode.RemoveChild(node);
+					node.ParentNode.RemoveChild(node);
 			}
 			catch (Exception err)
 			{

@@ -145,7 +145,7 @@ namespace ForeignMigratorCore
 				null,entry,null);
 			// Example: an old entry at 100 with a TotalSize of 50 and m_headersOffset 400 has the
 			// bytes from 150 onward moved down to 100, and the data end drops to 350.
-			moveBlock(m_fileStream,entryPosition+removedSize,m_headersOffset-1,entryPosition);
+			moveBlock(m_fileStream,entryPosition+removedSize,m_headersOffset,entryPosition);
 			m_headersOffset-=removedSize; // changed because backward moving
 
 			// fix modified entries
