@@ -28,39 +28,48 @@ namespace ForeignMigratorCore
 			m_filename=filename;
 
 			m_fileStream=File.Open(filename,FileMode.Open,FileAccess.ReadWrite);
-			m_inputStream=(Stream)System.Activator.CreateInstance(s_zipInputStreamType,m_fileStream);
-			m_outputStream=(Stream)System.Activator.CreateInstance(s_zipOutputStreamType,m_fileStream);
-
-			// Walks the central directory, keeping every entry in m_zipEntries and remembering the
-			// one with the largest Offset, which is the entry stored last in the file.
-			object entry=s_zipInputStreamType.InvokeMember("GetFirstCentralZipEntry",
-				BindingFlags.Public|BindingFlags.Instance|BindingFlags.InvokeMethod,
-				null,m_inputStream,new object[]{});
-			object readyEntry=null;
-			long lastOffset=0;
-			while(entry!=null)
+			// A failure after the file is opened closes it again, so it is not left locked.
+			try
 			{
-				m_zipEntries.Add(entry);
-				long offset=(long)s_zipEntryType.InvokeMember("Offset",BindingFlags.Public|BindingFlags.Instance|BindingFlags.GetProperty,
-					null,entry,null);
+				m_inputStream=(Stream)System.Activator.CreateInstance(s_zipInputStreamType,m_fileStream);
+				m_outputStream=(Stream)System.Activator.CreateInstance(s_zipOutputStreamType,m_fileStream);
 
-				// The readyEntry==null test makes the first entry the starting candidate even when
-				// its Offset is 0, because lastOffset also starts at 0.
-				if(readyEntry==null || lastOffset<offset)
-				{
-					readyEntry=entry;
-					lastOffset=offset;
-				}
-				entry=s_zipInputStreamType.InvokeMember("GetNextCentralZipEntry",
+				// Walks the central directory, keeping every entry in m_zipEntries and remembering the
+				// one with the largest Offset, which is the entry stored last in the file.
+				object entry=s_zipInputStreamType.InvokeMember("GetFirstCentralZipEntry",
 					BindingFlags.Public|BindingFlags.Instance|BindingFlags.InvokeMethod,
 					null,m_inputStream,new object[]{});
-			}
+				object readyEntry=null;
+				long lastOffset=0;
+				while(entry!=null)
+				{
+					m_zipEntries.Add(entry);
+					long offset=(long)s_zipEntryType.InvokeMember("Offset",BindingFlags.Public|BindingFlags.Instance|BindingFlags.GetProperty,
+						null,entry,null);
 
-			long entryTotalSize=(long)s_zipEntryType.InvokeMember("TotalSize",BindingFlags.Public|BindingFlags.Instance|BindingFlags.GetProperty,
-				null,readyEntry,null);
-			// Example: the last stored entry starts at 1200 and has a TotalSize of 300, so entry
-			// data is taken to end at 1500, and appended entries begin there.
-			m_headersOffset=lastOffset+entryTotalSize;
+					// The readyEntry==null test makes the first entry the starting candidate even when
+					// its Offset is 0, because lastOffset also starts at 0.
+					if(readyEntry==null || lastOffset<offset)
+					{
+						readyEntry=entry;
+						lastOffset=offset;
+					}
+					entry=s_zipInputStreamType.InvokeMember("GetNextCentralZipEntry",
+						BindingFlags.Public|BindingFlags.Instance|BindingFlags.InvokeMethod,
+						null,m_inputStream,new object[]{});
+				}
+
+				long entryTotalSize=(long)s_zipEntryType.InvokeMember("TotalSize",BindingFlags.Public|BindingFlags.Instance|BindingFlags.GetProperty,
+					null,readyEntry,null);
+				// Example: the last stored entry starts at 1200 and has a TotalSize of 300, so entry
+				// data is taken to end at 1500, and appended entries begin there.
+				m_headersOffset=lastOffset+entryTotalSize;
+			}
+			catch
+			{
+				m_fileStream.Close();
+				throw;
+			}
 		}
 
 		~ZipHelper()
