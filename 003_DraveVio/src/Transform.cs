@@ -58,7 +58,7 @@ namespace DraveVio
                 // create an XmlTextWriter object (to save the html-results)
 
                 using (XmlTextWriter writer = new XmlTextWriter(outputXMLFile,
-                                                             (Encoding)null))
+                                                             null))
                 {
                     // set the formatting-property of the XmlTextWriter to indented
                     // this makes the output much more readable
@@ -67,7 +67,7 @@ namespace DraveVio
                     // The transform reads from a navigator over the root element; the writer, created
                     // with a null encoding, writes UTF-8 and adds no encoding declaration, and the
                     // null resolver stops the stylesheet from loading other documents.
-                    xslT.Transform(x, (XsltArgumentList)null, writer, (XmlResolver)null);
+                    xslT.Transform(x, null, writer, null);
                     // close the writer
                     writer.Close();
                 }
@@ -115,7 +115,7 @@ namespace DraveVio
                     // create a StreamWriter object
                     StreamWriter writer = new StreamWriter(backstream, new UTF8Encoding(false));
 
-                    xslT.Transform(document, argList, writer, (XmlResolver)null);
+                    xslT.Transform(document, argList, writer, null);
                     // Flushing first moves buffered text into the stream; without it ToArray could
                     // miss the end of the output.
                     writer.Flush();
