@@ -432,12 +432,12 @@ namespace Merakmailsrvprovider
 			// the logger without failing the account.
 			try
 			{
-				string replyFrom  = (string)accountClass.InvokeMember ("GetProperty", BindingFlags.GetProperty, null, account, new object[] { "U_ReplyFrom" } ) as string;
+				string replyFrom  = (string)accountClass.InvokeMember ("GetProperty", BindingFlags.GetProperty, null, account, new object[] { "U_ReplyFrom" } );
 
 				if ( replyFrom != null && replyFrom != string.Empty )
 					ma.Responder.ReplyTo = replyFrom;
 
-				string answer  = (string)accountClass.InvokeMember ("GetProperty", BindingFlags.GetProperty, null, account, new object[] { "U_RespondWith" } ) as string;
+				string answer  = (string)accountClass.InvokeMember ("GetProperty", BindingFlags.GetProperty, null, account, new object[] { "U_RespondWith" } );
 
 				checkForDelimiter ( ref answer );
 
