@@ -134,8 +134,7 @@ namespace MailEnablemailsrvprovider
 			{
 				// Yields IdString, then " v.", then the registry version; a missing version leaves
 				// nothing after the "v.".
-				string s = "{0} v.{1}";
-				return string.Format(s, IdString, Version);
+				return string.Format("{0} v.{1}", IdString, Version);
 			}
 		}
 
@@ -912,10 +911,9 @@ namespace MailEnablemailsrvprovider
 
 			if (errCount > 0)
 			{
-				string s = "ERR_ACOUNT_HAS_ERROR";
 				// Raised only after all folders are read, so one bad message does not stop the
 				// rest from being exported.
-				throw new MailSrvProviderException(MailMsgMigrMng.Translator.Format(s, MailAccount));
+				throw new MailSrvProviderException(MailMsgMigrMng.Translator.Format("ERR_ACOUNT_HAS_ERROR", MailAccount));
 			}
 		}
 
