@@ -101,7 +101,7 @@ namespace ForeignMigratorCore
 				throw new ArgumentException("destFile is empty string");
 			using(FileStream fs=new FileStream(destFile,FileMode.Create))
 			{
-				byte[] buff=new byte[4096];
+				byte[] buff=new byte[c_buffSize];
 				m_inputStream.Position=(long)s_zipEntryType.InvokeMember("Offset",BindingFlags.Public|BindingFlags.Instance|BindingFlags.GetProperty,
 					null,entry,null);
 				s_zipInputStreamType.InvokeMember("GetNextEntry",
