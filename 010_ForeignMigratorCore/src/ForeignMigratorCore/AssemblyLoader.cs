@@ -117,10 +117,10 @@ namespace ForeignMigratorCore
             }
             for (int i = version.Build; i >= 0; i--)
             {
-                string[] files2 = FileUtils.GetFiles(directory, string.Format(filenamePattern, string.Format("{0}{1}{2}", version.Major, version.Minor, i)));
-                if (files2.Length > 0)
+                string[] files = FileUtils.GetFiles(directory, string.Format(filenamePattern, string.Format("{0}{1}{2}", version.Major, version.Minor, i)));
+                if (files.Length > 0)
                 {
-                    return files2;
+                    return files;
                 }
             }
             return FileUtils.GetFiles(directory, string.Format(filenamePattern, string.Format("{0}{1}", version.Major, version.Minor)));
@@ -129,8 +129,7 @@ namespace ForeignMigratorCore
         private static Assembly AssemblyResolver(object sender, ResolveEventArgs args)
         {
             Assembly assembly = null;
-            string[] array = args.Name.Split(',');
-            string text = array[0];
+            string assemblyName = args.Name.Split(',')[0];
             if (m_assemblies != null)
             {
                 for (int i = 0; i < m_assemblies.Count; i++)
@@ -138,7 +137,7 @@ namespace ForeignMigratorCore
                     assembly = (m_assemblies[i] as Assembly);
                     // The comparison ignores case and looks only at the loaded file's name, so
                     // version and culture in the request play no part.
-                    if (assembly != null && string.Compare(text, Path.GetFileNameWithoutExtension(assembly.Location), true) == 0)
+                    if (assembly != null && string.Compare(assemblyName, Path.GetFileNameWithoutExtension(assembly.Location), true) == 0)
                     {
                         return assembly;
                     }
@@ -146,40 +145,40 @@ namespace ForeignMigratorCore
                 }
             }
             // ".dll" is appended unless the name already ends in exactly ".dll".
-            if (string.Compare(Path.GetExtension(text), ".dll") != 0)
+            if (string.Compare(Path.GetExtension(assemblyName), ".dll") != 0)
             {
-                text += ".dll";
+                assemblyName += ".dll";
             }
             // Each later location is tried only while nothing has been found, so the first hit
             // wins, and that hit is recorded by LoadAssembly.
             if (assembly == null && MigratorConfig.WorkDirectory != null)
             {
-                string fileName = Path.Combine(MigratorConfig.WorkDirectory, text);
+                string fileName = Path.Combine(MigratorConfig.WorkDirectory, assemblyName);
                 assembly = LoadAssembly(fileName);
             }
             if (assembly == null && MigratorConfig.PMMSafeInstallDir != null)
             {
-                string fileName = Path.Combine(MigratorConfig.PMMSafeInstallDir, text);
+                string fileName = Path.Combine(MigratorConfig.PMMSafeInstallDir, assemblyName);
                 assembly = LoadAssembly(fileName);
             }
             if (assembly == null && MigratorConfig.ZalnotorBinDir != null)
             {
-                string fileName = Path.Combine(MigratorConfig.ZalnotorBinDir, text);
+                string fileName = Path.Combine(MigratorConfig.ZalnotorBinDir, assemblyName);
                 assembly = LoadAssembly(fileName);
             }
             // The system directory is the only location whose successful load is logged.
             if (assembly == null)
             {
-                string fileName = Path.Combine(Environment.SystemDirectory, text);
+                string fileName = Path.Combine(Environment.SystemDirectory, assemblyName);
                 assembly = LoadAssembly(fileName);
                 if (assembly != null)
                 {
-                    Logger.Logger.Info(string.Format("Assembly '{0}' loaded from '{1}'", text, Environment.SystemDirectory));
+                    Logger.Logger.Info(string.Format("Assembly '{0}' loaded from '{1}'", assemblyName, Environment.SystemDirectory));
                 }
             }
             if (assembly == null)
             {
-                Logger.Logger.Error(string.Format("Could not load assembly '{0}'", text));
+                Logger.Logger.Error(string.Format("Could not load assembly '{0}'", assemblyName));
             }
             // Returning null lets the runtime raise its usual load failure.
             return assembly;
