@@ -32,10 +32,10 @@ namespace ForeignMigratorCoreCommon.RemotingTransport
 			{
 				get
 				{
-					bool flag;
+					bool stored;
 					lock (SyncRoot)
-						flag = ((m_key != null) && (m_iv != null));
-					return flag;
+						stored = ((m_key != null) && (m_iv != null));
+					return stored;
 				}
 			}
 

@@ -152,12 +152,12 @@ namespace ForeignMigratorCoreCommon.RemotingTransport
 
 		private bool PreviousTransactionWithClient(Guid sessionId)
 		{
-			bool flag;
+			bool known;
 			lock (m_sessionsLock)
 			{
-				flag = !sessionId.Equals(Guid.Empty) && m_sessions.ContainsKey(sessionId);
+				known = !sessionId.Equals(Guid.Empty) && m_sessions.ContainsKey(sessionId);
 			}
-			return flag;
+			return known;
 		}
 
 		private ServerProcessing MakeSharedKey(
