@@ -1153,13 +1153,13 @@ namespace MailMsgMigrMng {
                         new string[]{
                             "127.0.0.1", 
                             "143", 
-                            (string)tmpProvider.GetType().InvokeMember(
+                            tmpProvider.GetType().InvokeMember(
                                 "LogginOn", 
                                 BindingFlags.GetProperty, 
                                 null, 
                                 tmpProvider, 
                                 null).ToString(), 
-                                ((int.Parse((string)tmpProvider.GetType().InvokeMember(
+                                ((int.Parse(tmpProvider.GetType().InvokeMember(
                                         "TimeOut", 
                                         BindingFlags.GetProperty, 
                                         null, 

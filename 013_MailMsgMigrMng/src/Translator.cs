@@ -111,9 +111,7 @@ namespace MailMsgMigrMng
 		{
 			// The locale directory comes from MailMigratorConfig at type initialization, so later
 			// changes to that setting are not seen by this already-built translator.
-			String moduleName = _moduleName;
-			String mMigratorLocaleDirectory = MailMigratorConfig.MailMigratorLocaleDirectory;
-			m_translator = new NewTranslator( mMigratorLocaleDirectory, moduleName );
+			m_translator = new NewTranslator( MailMigratorConfig.MailMigratorLocaleDirectory, _moduleName );
 		}
 
 		public static string GetString(string key)
