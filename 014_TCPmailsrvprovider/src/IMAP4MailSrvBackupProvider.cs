@@ -20,7 +20,7 @@ namespace TCPmailsrvprovider
 	{
 		private const string A_OK = "* OK";
 		private const string A_PREAUTH = "* PREAUTH";
-		private const string A_OK1 = "OK";
+		private const string A_TAGGED_OK = "OK";
 		/// <summary>
 		/// Folder names with the server delimiter replaced by a placeholder. Null means not yet
 		/// listed.
@@ -249,14 +249,14 @@ namespace TCPmailsrvprovider
 		private string[] readAnswers(string InfoMsg)
 		{
 			List<string> Result=new List<string>();
-			string answer1=currentCommand();
+			string commandTag=currentCommand();
 			
 			string str;
 			do 
 			{
 				str=ReadLine();
 				Result.Add(str);
-			}while (!str.StartsWith(answer1));
+			}while (!str.StartsWith(commandTag));
 			checkAnswer(str,true,InfoMsg);
 			return Result.ToArray();
 		}
@@ -266,7 +266,7 @@ namespace TCPmailsrvprovider
 		}
 		private bool checkAnswer(string ServerAnswer,bool RaiseError,string InfoMsg)
 		{
-			string TestAnswer=currentCommand()+A_OK1;
+			string TestAnswer=currentCommand()+A_TAGGED_OK;
 			// Spaces are removed before comparing, so "ABCD_5 OK done" becomes "ABCD_5OKdone" and
 			// matches "ABCD_5OK".
 			bool ret=ServerAnswer.Replace(" ",string.Empty).StartsWith(TestAnswer);
@@ -379,7 +379,7 @@ namespace TCPmailsrvprovider
 			// IMAP sequence numbers start at 1, so index 0 fetches message 1.
 			sendCommand(string.Format("FETCH {0} (UID FLAGS RFC822)",(MessageNumber+1)));
 			bool needMakeMessage=false;
-			int I=0;
+			int lineNumber=0;
 			MemoryStream memStream=new MemoryStream();
 			int msgSize=-1;
 			int loadedMsgLen=0;
@@ -387,13 +387,13 @@ namespace TCPmailsrvprovider
 			CIMAP4MailMessageFlags MailMsgFlags=0;
 			while (true)
 			{
-				I++;
+				lineNumber++;
 				byte [] headerLine=ReadByteLine(false);
 				// Only the first line, when it starts with '*', is treated as the FETCH header,
 				// and it is not stored. For `* 1 FETCH (UID 42 FLAGS (\Seen) RFC822 {1234}`, UID
 				// becomes "42". Flags are parsed from "(\Seen", which keeps the opening
 				// parenthesis. The size becomes 1234.
-				if ((I==1)&&(headerLine.Length>0)&&(headerLine[0]==(byte)'*'))
+				if ((lineNumber==1)&&(headerLine.Length>0)&&(headerLine[0]==(byte)'*'))
 				{
 					try
 					{
@@ -428,22 +428,22 @@ namespace TCPmailsrvprovider
 							MailLogger.Debug("Message Flags="+MailMsgFlags.ToString());
 						}
 							
-						int SymbolIndex1=temp_LineStream.IndexOf("RFC822",0,temp_LineStream.Length);
+						int SizeIndex=temp_LineStream.IndexOf("RFC822",0,temp_LineStream.Length);
 							
-						if (SymbolIndex1<0)
-							SymbolIndex1=temp_LineStream.IndexOf("BODY",0,temp_LineStream.Length);
+						if (SizeIndex<0)
+							SizeIndex=temp_LineStream.IndexOf("BODY",0,temp_LineStream.Length);
 						else
-							SymbolIndex1+=6;
-						if (SymbolIndex1>0) 
+							SizeIndex+=6;
+						if (SizeIndex>0) 
 						{
 							string l_MessageLen=string.Empty;
 							bool hit=false;
-							while (SymbolIndex1<temp_LineStream.Length)
+							while (SizeIndex<temp_LineStream.Length)
 							{
-								if (Char.IsNumber(temp_LineStream,SymbolIndex1))
+								if (Char.IsNumber(temp_LineStream,SizeIndex))
 								{
 									hit=true;
-									l_MessageLen=l_MessageLen+temp_LineStream[SymbolIndex1]; 
+									l_MessageLen=l_MessageLen+temp_LineStream[SizeIndex]; 
 								}
 								else if(hit)
 								{
@@ -451,7 +451,7 @@ namespace TCPmailsrvprovider
 									MailLogger.Debug("Message Len="+msgSize.ToString());
 									break;
 								}
-								SymbolIndex1++;
+								SizeIndex++;
 							}
 						}
 					}
