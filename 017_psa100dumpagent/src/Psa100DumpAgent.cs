@@ -42,7 +42,7 @@ namespace psa100dumpagent
 
         protected override psa9dumpagent.PSADomainObject getPSADomainObject(object owner, Domain domain)
         {
-            return new PSADomainObject((Psa9DumpAgent)this, owner, domain);
+            return new PSADomainObject(this, owner, domain);
         }
 
         public virtual SiteDumpObject CreateSiteDumpObject(Psa9DumpAgent dumpAgent, object owner, Site site, Domain webspace, 

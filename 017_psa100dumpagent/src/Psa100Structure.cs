@@ -242,12 +242,12 @@ namespace psa100dumpagent
             {
                 while (rs.next())
                 {
-                    var login = (string) rs["owner"];
+                    var login = rs["owner"];
                     if (!m_users.ContainsKey(login))
                     {
                         m_users.Add(login, new List<string>());
                     }
-                    m_users[login].Add((string)rs["login"]);
+                    m_users[login].Add(rs["login"]);
                 }
             }
         }
@@ -258,12 +258,12 @@ namespace psa100dumpagent
             {
                 while (rs.next())
                 {
-                    var login = (string) rs["login"];
+                    var login = rs["login"];
                     if (!m_roles.ContainsKey(login))
                     {
                         m_roles.Add(login, new Dictionary<string, string>());
                     }
-                    m_roles[login].Add((string)rs["id"], (string) rs["name"]);
+                    m_roles[login].Add(rs["id"], rs["name"]);
                 }
             }
         }

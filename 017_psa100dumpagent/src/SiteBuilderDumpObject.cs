@@ -134,7 +134,7 @@ namespace psa100dumpagent
             BackupUtilityCommandLineBuilder cmdBuilder = new BackupUtilityCommandLineBuilder();
             if (!cmdBuilder.IsBackupUtilExists())
             {
-                ((CommonEnv)DumpEnv).addDebug("Unable to find SiteBuilder backup utility to create domain backup.");
+                DumpEnv.addDebug("Unable to find SiteBuilder backup utility to create domain backup.");
                 return;
             }
 
@@ -162,7 +162,7 @@ namespace psa100dumpagent
             BackupUtilityCommandLineBuilder cmdBuilder = new BackupUtilityCommandLineBuilder();
             if (!cmdBuilder.IsBackupUtilExists())
             {
-                ((CommonEnv)DumpEnv).addDebug("Unable to find SiteBuilder backup utility to create server backup.");
+                DumpEnv.addDebug("Unable to find SiteBuilder backup utility to create server backup.");
                 return;
             }
 
@@ -195,15 +195,15 @@ namespace psa100dumpagent
                 }
                 catch (Exception ex)
                 {
-                    ((CommonEnv)DumpEnv).ignoreException(ex);
+                    DumpEnv.ignoreException(ex);
                 }
             }
         }
 
         private void runSiteBuilderBackup(BackupUtilityCommandLineBuilder commandLineBuilder)
         {
-            string siteBuilderOutput = ((CommonEnv)DumpEnv).execPhpUtil(commandLineBuilder.GetCommandLine());
-            ((CommonEnv)DumpEnv).addDebug(string.Format("SiteBuilder backup utility ouput: {0}", siteBuilderOutput));
+            string siteBuilderOutput = DumpEnv.execPhpUtil(commandLineBuilder.GetCommandLine());
+            DumpEnv.addDebug(string.Format("SiteBuilder backup utility ouput: {0}", siteBuilderOutput));
         }
 
     }

@@ -111,7 +111,7 @@ namespace psa100dumpagent.Dumpers
 
             foreach(Domain domain in dumpedDomains)
             {
-                DumpEnv.addDebug("Getting packages are needed by domain " + ((Site)domain).name);
+                DumpEnv.addDebug("Getting packages are needed by domain " + domain.name);
 
                 getNeedPackages(neededPackages, domain.phosting);
 
