@@ -124,30 +124,30 @@ namespace psa100dumpagent
             
             List<String> idList = new List<string> { base.getDomainData(domainName).id };
 
-            PSASQLRecordSet p = Env.db.query(
+            PSASQLRecordSet sitesRs = Env.db.query(
                 @"SELECT `id`, `name`, `displayName` from `domains` where `webspace_id` = ? and `htype` = 'vrt_hst'"
                  , base.getDomainData(domainName).id);
 
-            using (p)
+            using (sitesRs)
             {
-                while (p.next())
+                while (sitesRs.next())
                 {
-                    res.Add(ascName ? p["name"] : p["displayName"]);
-                    idList.Add(p["id"]);
+                    res.Add(ascName ? sitesRs["name"] : sitesRs["displayName"]);
+                    idList.Add(sitesRs["id"]);
                 }
             }
 
             String domainIds = String.Join(", ", idList.ConvertAll<String>(toPlaceholder));
 
-            PSASQLRecordSet q = Env.db.query(
+            PSASQLRecordSet subdomainsRs = Env.db.query(
                 String.Format(@"SELECT CONCAT(s.`name`, '.', d.`name`), CONCAT(s.`displayName`, '.', d.`displayName`) FROM `subdomains` AS s INNER JOIN domains AS d ON s.dom_id = d.`id` WHERE d.`id` IN ({0})", domainIds)
                                 , idList.ToArray());
 
-            using (q)
+            using (subdomainsRs)
             {
-                while (q.next())
+                while (subdomainsRs.next())
                 {
-                    res.Add(ascName ? q[0] : q[1]);
+                    res.Add(ascName ? subdomainsRs[0] : subdomainsRs[1]);
                 }
             }
 
@@ -183,10 +183,10 @@ namespace psa100dumpagent
         private List<String> extractWebspacesFromDomainsList(String[] domains)
         {
             List<String> res = new List<string>();
-            foreach (String p in domains)
+            foreach (String domain in domains)
             {
-                if (m_webspaceSites.ContainsKey(p))
-                    res.Add(p);
+                if (m_webspaceSites.ContainsKey(domain))
+                    res.Add(domain);
             }
 
             return res;

@@ -38,9 +38,9 @@ namespace psa100dumpagent
                 string outputString = getApsInstancesDescription();
                 DumpEnv.addDebug(outputString);
 
-                using (StringReader rdr2 = new StringReader(outputString))
+                using (StringReader outputReader = new StringReader(outputString))
                 {
-                    using (XmlReader reader = XmlReader.Create(rdr2))
+                    using (XmlReader reader = XmlReader.Create(outputReader))
                     {
                         while (reader.Read())
                         {
@@ -95,9 +95,9 @@ namespace psa100dumpagent
                 {
                     if (rs.next())
                     {
-                        int num = 0;
-                        int.TryParse(rs[0], out num);
-                        if (num > 0)
+                        int count = 0;
+                        int.TryParse(rs[0], out count);
+                        if (count > 0)
                         {
                             return true;
                         }
@@ -141,10 +141,10 @@ namespace psa100dumpagent
 
             sappInstalled.sappSpec = new SappSpec();
 
-            XPathNavigator n = sappInstalledNavigator.SelectSingleNode("sapp-installed/cache-id");
-            if (n != null)
+            XPathNavigator cacheIdNavigator = sappInstalledNavigator.SelectSingleNode("sapp-installed/cache-id");
+            if (cacheIdNavigator != null)
             {
-                sappInstalled.cacheId = n.ToString();
+                sappInstalled.cacheId = cacheIdNavigator.ToString();
             }
 
             XPathNavigator sappSpecNavigator = sappInstalledNavigator.SelectSingleNode("sapp-installed/sapp-spec");
@@ -313,8 +313,7 @@ namespace psa100dumpagent
 
         protected virtual Database dumpApplicationDatabase(object contentOwner, string ownerGuid, string dbId, SappInstalled siteApp)
         {
-            Database dump = doDumpDatabase(contentOwner, ownerGuid, dbId);
-            return dump;
+            return doDumpDatabase(contentOwner, ownerGuid, dbId);
         }
     }
 }
