@@ -12,7 +12,7 @@ CREATE TABLE accounts (id INT UNSIGNED NOT NULL AUTO_INCREMENT PRIMARY KEY, pass
 CREATE TABLE mail (id INT UNSIGNED NOT NULL AUTO_INCREMENT PRIMARY KEY, mail_name VARCHAR(245) NOT NULL, dom_id INT UNSIGNED NOT NULL, postbox ENUM('false','true') NOT NULL DEFAULT 'false', account_id INT UNSIGNED NOT NULL,
   perm_id INT UNSIGNED, redirect ENUM('false','true') NOT NULL DEFAULT 'false', redir_addr VARCHAR(255), mail_group ENUM('false','true') NOT NULL DEFAULT 'false', userId INT UNSIGNED);
 CREATE TABLE misc (param VARCHAR(255) NOT NULL PRIMARY KEY, val VARCHAR(255));
--- Read by the panel agent's quick info (003 AgentQuickInfo).
+-- Read by the panel agent's quick info (DraveVio's AgentQuickInfo).
 CREATE TABLE clients (id INT UNSIGNED NOT NULL AUTO_INCREMENT PRIMARY KEY, pname VARCHAR(255), login VARCHAR(255) NOT NULL, pool_id INT UNSIGNED,
   type VARCHAR(16) NOT NULL DEFAULT 'client', parent_id INT UNSIGNED, guid VARCHAR(36) NOT NULL DEFAULT (UUID()), limits_id INT UNSIGNED, perm_id INT UNSIGNED,
   vendor_id INT UNSIGNED, external_id VARCHAR(255));
@@ -24,7 +24,7 @@ CREATE TABLE forwarding (dom_id INT UNSIGNED NOT NULL PRIMARY KEY, ip_address_id
 CREATE TABLE DomainServices (dom_id INT UNSIGNED NOT NULL, type VARCHAR(32) NOT NULL, ipCollectionId INT UNSIGNED, status INT UNSIGNED NOT NULL DEFAULT 0);
 CREATE TABLE IpAddressesCollections (ipCollectionId INT UNSIGNED NOT NULL, ipAddressId INT UNSIGNED NOT NULL);
 CREATE TABLE dns_recs (dns_zone_id INT UNSIGNED NOT NULL, type VARCHAR(16) NOT NULL, displayHost VARCHAR(255) NOT NULL, val VARCHAR(255) NOT NULL);
--- Read by the panel dump agents (017 psa9/psa100, 011 psa101/psa102, 016 psa103).
+-- Read by the panel dump agents (psa9dumpagent to psa103dumpagent).
 CREATE TABLE ip_pool (id INT UNSIGNED NOT NULL, ip_address_id INT UNSIGNED NOT NULL, type ENUM('shared','exclusive') NOT NULL DEFAULT 'shared');
 CREATE TABLE certificates (id INT UNSIGNED NOT NULL AUTO_INCREMENT PRIMARY KEY, name VARCHAR(255), pvt_key TEXT);
 CREATE TABLE subdomains (id INT UNSIGNED NOT NULL AUTO_INCREMENT PRIMARY KEY, dom_id INT UNSIGNED NOT NULL, name VARCHAR(255) NOT NULL, displayName VARCHAR(255) NOT NULL,

@@ -6,8 +6,8 @@ using Xunit;
 
 namespace Tests.Platforms
 {
-    // The panel 9.x-10.3 platforms (007) as MigratorPlatformsManager and the agent host find them in the
-    // built output, and their detection of the installed panel version and edition.
+    // The panel 9.x-10.3 platforms (PleskMigratorPlatform) as MigratorPlatformsManager and the agent
+    // host find them in the built output, and their detection of the installed panel version and edition.
     public class PleskPlatformTests
     {
         [Fact]
